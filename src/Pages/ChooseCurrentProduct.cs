@@ -1,0 +1,105 @@
+using System.Windows.Forms;
+using AeroWizard;
+
+namespace Alvotra.FirmwareManager.Pages
+{
+    class ChooseCurrentProduct : WizardPage
+    {
+        private RadioButton selectedrb;
+
+        public ChooseCurrentProduct() : base(PageId.ChooseCurrentProduct)
+        {
+            this.Text = "Choose the product you want to update";
+        }
+
+        protected override void OnPageInit()
+        {
+            Controls.Clear();
+
+            AllowBack = false;
+
+            if (Engine.products == null)
+            {
+                Engine.ReadProducts();
+            }
+
+            int tabIndex = 0;
+            Label szLabel = new Label();
+            szLabel.TabIndex = tabIndex++;
+            szLabel.Visible = false;
+            Controls.Add(szLabel);
+
+            int locy = 0;
+            foreach (Product product in Engine.products)
+            {
+                RadioButton rb = new RadioButton();
+                rb.Tag = product.Id;
+                rb.Text = $"{product.Name}{(string.IsNullOrEmpty(product.Description) ? "" : $" ({product.Description})")}";
+                rb.Location = new System.Drawing.Point(0, locy);
+                rb.AutoCheck = true;
+                rb.CheckedChanged += radioButton_CheckedChanged;
+
+                if (Engine.SelectedProduct != null && Engine.SelectedProduct.Id == product.Id)
+                {
+                    rb.Checked = true;
+                }
+                else if (Engine.SelectedProduct == null && locy == 0)
+                {
+                    rb.Checked = true;
+                }
+
+                rb.Width = 500;
+                rb.TabIndex = tabIndex++;
+                Controls.Add(rb);
+                locy += rb.Height;
+            }
+        }
+
+        private void radioButton_Click(object sender, System.EventArgs e)
+        {
+            RadioButton rb = sender as RadioButton;
+            foreach (var ctrl in Controls)
+            {
+                if (ctrl is RadioButton)
+                    ((RadioButton)ctrl).Checked = false;
+            }
+            rb.Checked = true;
+        }
+
+        private void radioButton_CheckedChanged(object sender, System.EventArgs e)
+        {
+            var rb = sender as RadioButton;
+            if (rb == null)
+                return;
+
+            if (rb.Checked)
+                this.selectedrb = rb;
+        }
+
+        protected override bool OnPageCommit()
+        {
+            Engine.SelectProduct((string)selectedrb.Tag);
+
+            if (Engine.SelectedProduct.ProductType == ProductType.Unknown)
+            {
+                MessageBox.Show($"Unsupported product was chosen. Please update AlreTec to the latest version.", "Error", 
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
+
+            if (Engine.SelectedProduct.CommunicationMethodList.Contains(CommunicationMethod.Unknown))
+            {
+                MessageBox.Show($"Unsupported communication method was found. Please update AlreTec to the latest version.", "Error", 
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
+
+            return true;
+        }
+
+        protected override void OnPageRollback()
+        {
+
+        }
+    }
+}
