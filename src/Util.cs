@@ -188,7 +188,7 @@ namespace Alvotra.FirmwareManager
 
                             switch (Engine.SelectedAction)
                             {
-                                case Engine.Action.UpgradeFirmware:
+                                case Engine.Action.WriteFirmwareFreedom:
                                     if (Engine.SelectedProduct != null && Engine.SelectedProduct.Id == "7011" && fn.StartsWith("FD_BOOTUPD", StringComparison.InvariantCulture))
                                         Engine.BootloaderFilename = Path.Combine(dir, entry.FileName);
 
@@ -205,8 +205,8 @@ namespace Alvotra.FirmwareManager
 
                                     break;
 
-                                case Engine.Action.UpgradeCunsFirmware:
-                                case Engine.Action.UpgradeCunsBootloader:
+                                case Engine.Action.WriteFirmwareLibertyCu:
+                                case Engine.Action.WriteBootloaderLibertyCu:
                                     // The order matters. Each bootloader prefix is tested before
                                     // the shorter image prefix it begins with ("CU15_BOOTUPD"
                                     // before "CU15", "HS3T"/"HS3O" before "HS3"). The first match

@@ -173,9 +173,10 @@ namespace Alvotra.FirmwareManager
                         {
                             // Only unpacks when neither firmware filename is set yet. Once a file
                             // has been unpacked, later passes skip the unzip.
+                            var state = ZipTools.UnzipState.Ok;
                             if (string.IsNullOrEmpty(Engine.SelectedFilename) && string.IsNullOrEmpty(Engine.SelectedCu15Filename))
                             {
-                                var state = ZipTools.UnZipFile(Engine.SelectedFWFileName);
+                                state = ZipTools.UnZipFile(Engine.SelectedFWFileName);
 
                                 if (state == ZipTools.UnzipState.Error)
                                 {
@@ -204,10 +205,12 @@ namespace Alvotra.FirmwareManager
                                     }
                                 }
                             }
-                            // Runs after the error handling above and overwrites its NextPage. So
-                            // even after an unzip error or a bad password, the route still goes on
-                            // to upload or connect.
-                            currentPage.NextPage = UploadOrConnectDevice(pages, currentPageId, currentPage.MainParent.Uploader);
+                            // Routes on only when the unzip did not fail; after an unzip error or a
+                            // bad password the wizard stays on this page.
+                            if (state == ZipTools.UnzipState.Ok)
+                            {
+                                currentPage.NextPage = UploadOrConnectDevice(pages, currentPageId, currentPage.MainParent.Uploader);
+                            }
                         }
                         else
                         {
@@ -631,8 +634,9 @@ namespace Alvotra.FirmwareManager
                                     pages[PageId.ConnectLiberty1].Suppress = true;
                                     pages[PageId.ShowFwVersion].Suppress = true;
                                     return pages[PageId.ChooseFirmwareVersion];
-                                case ProductType.Open_circuit:
-                                case ProductType.Closed_circuit:
+                                case ProductType.FD:
+                                case ProductType.FD3:
+                                case ProductType.Force:
                                     pages[PageId.ConnectDevice].Suppress = true;
                                     pages[PageId.ConnectLiberty1].Suppress = true;
                                     return pages[PageId.ChooseAction];

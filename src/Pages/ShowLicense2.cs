@@ -3,12 +3,12 @@ using System.Windows.Forms;
 namespace Alvotra.FirmwareManager.Pages
 {
     /// <summary>
-    /// Shows only the license stored in the device. It uses the same PageId as ShowLicense.
+    /// Shows only the license stored in the device.
     /// </summary>
     internal class ShowLicense2 : WizardPage
     {
         public ShowLicense2()
-            : base(PageId.ShowLicense)
+            : base(PageId.ShowLicense2)
         {
             Text = "License";
         }

@@ -140,7 +140,7 @@ namespace Alvotra.FirmwareManager.Pages
                 // port is just closed.
                 String devFile = Engine.GetDeviceFilename(deviceType);
 
-                if (Engine.SelectedAction == ActionType.UploadFirmware && !string.IsNullOrEmpty(devFile))
+                if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && !string.IsNullOrEmpty(devFile))
                 {
                     MainParent.Uploader.WriteFirmware(devFile, worker);
 
@@ -245,7 +245,7 @@ namespace Alvotra.FirmwareManager.Pages
                     }
                     // If the device still answers on the serial port after the upload, the new
                     // image is taken as not running, which is reported as a CRC error.
-                    if (Engine.SelectedAction == ActionType.UploadFirmware && ComPortTools.SelectComPort(MainParent.Uploader, out deviceType) == true)
+                    if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && ComPortTools.SelectComPort(MainParent.Uploader, out deviceType) == true)
                     {
                         MainParent.Uploader.ClosePort();
                         resultText.Text = "CRC Error";

@@ -34,7 +34,7 @@ namespace Alvotra.FirmwareManager.Core.Communication
 
     public class BprotVersion
     {
-        public BprotVersion(UInt16 major, UInt16 minor, UInt16? build)
+        public BprotVersion(UInt16 major, UInt16 minor, UInt16? build = null)
         {
             Major = major;
             Minor = minor;
