@@ -136,4 +136,151 @@ namespace Alvotra.FirmwareManager {
         
         public ushort tmo;
     }
+
+    /// <summary>
+    /// Status of a unit as BPROT_MSG_STATUSINFO returns it (17 bytes on the wire, little-endian:
+    /// devtype u8, fver u16, bver u16, floadtime u32, flen u32, scpu u32).
+    /// </summary>
+    public class BPROT_STATUSINFO {
+        
+        public DeviceType devtype;
+        
+        /// <summary>
+        /// Main firmware version: major in the high byte, minor in the low byte.
+        /// </summary>
+        public ushort fver;
+        
+        /// <summary>
+        /// Bootloader version, coded as fver.
+        /// </summary>
+        public ushort bver;
+        
+        /// <summary>
+        /// Time of the last successful write, seconds since 1970; 0 when never written.
+        /// </summary>
+        public uint floadtime;
+        
+        /// <summary>
+        /// Size in bytes of the main firmware the unit holds.
+        /// </summary>
+        public uint flen;
+        
+        /// <summary>
+        /// Identifier of the unit's CPU.
+        /// </summary>
+        public uint scpu;
+        
+        public const int BPROT_STATUSINFO_sizeof = 17;
+    }
+    
+    /// <summary>
+    /// Payload that follows the header of a request.
+    /// </summary>
+    public struct BPROT_REQUEST {
+        
+        public byte[] data;
+    }
+    
+    /// <summary>
+    /// A reply: its first payload byte is the state, the rest is the data.
+    /// </summary>
+    public struct BPROT_RESPONSE {
+        
+        public BProtocolState state;
+        
+        public byte[] data;
+    }
+    
+    /// <summary>
+    /// Link layer. A frame is P1_START, the payload length (u16, little-endian), the payload (a
+    /// BPROT packet) and the CRC-16/CCITT (polynomial 0x1021, start 0xFFFF, u16 little-endian) of
+    /// the length bytes and the payload.
+    /// </summary>
+    public class p1 {
+        
+        public const byte P1_START = 0x7E;
+        
+        /// <summary>
+        /// Bytes a frame adds to its payload: start, length and CRC.
+        /// </summary>
+        public const int P1_OVERHEAD = 5;
+        
+        public const int P1_MAX_PAYLOAD = 1024;
+        
+        /// <summary>
+        /// Sends one frame with the payload; false when it could not be sent.
+        /// </summary>
+        public delegate bool P1_send(byte[] data);
+        
+        /// <summary>
+        /// The payload of the next good frame, or null when none came within timeout ms.
+        /// </summary>
+        public delegate byte[] P1_receive(ushort timeout);
+    }
+    
+    /// <summary>
+    /// Header of a firmware image, 64 bytes, little-endian; the image follows, padded with 0xFF
+    /// to a multiple of 8.
+    /// </summary>
+    public struct t_firmware_hdr {
+        
+        public const int t_firmware_hdr_sizeof = 64;
+        
+        public const uint FIRMWARE_MAGIC = 0x57464C41;
+        
+        /// <summary>
+        /// Offset 0.
+        /// </summary>
+        public uint magic;
+        
+        /// <summary>
+        /// Offset 4: the DeviceType the image is for.
+        /// </summary>
+        public byte devtype;
+        
+        /// <summary>
+        /// Offset 5: a firmware_subsystem.
+        /// </summary>
+        public byte subsystem;
+        
+        /// <summary>
+        /// Offset 6: a firmware_variant.
+        /// </summary>
+        public byte variant;
+        
+        /// <summary>
+        /// Offset 7: a firmware_format.
+        /// </summary>
+        public byte format;
+        
+        /// <summary>
+        /// Offset 8: a firmware_compression; offset 9 is reserved.
+        /// </summary>
+        public byte compression;
+        
+        /// <summary>
+        /// Offsets 10, 12 and 14.
+        /// </summary>
+        public ushort major, minor, build;
+        
+        /// <summary>
+        /// Offset 16: seconds since 1970-01-01 UTC.
+        /// </summary>
+        public uint released;
+        
+        /// <summary>
+        /// Offset 20: image bytes before the filler.
+        /// </summary>
+        public uint size;
+        
+        /// <summary>
+        /// Offset 24: CRC-32 (zlib) of the size image bytes; offsets 28 to 59 are zero.
+        /// </summary>
+        public uint crc;
+        
+        /// <summary>
+        /// Offset 60: CRC-32 (zlib) of header bytes 0 to 59.
+        /// </summary>
+        public uint hdrcrc;
+    }
 }

@@ -266,7 +266,9 @@ namespace Alvotra.FirmwareManager
                 return;
             try
             {
-                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
+                // Mono's shell execute never falls back to xdg-open, so on Linux that is started here.
+                var start = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false } : new ProcessStartInfo(path) { UseShellExecute = true };
+                Process.Start(start)?.Dispose();
             }
             catch (Exception ex)
             {
@@ -348,7 +350,27 @@ namespace Alvotra.FirmwareManager
         /// </summary>
         public static bool BootloaderLibertyIsOld(Uploader uploader)
         {
-            throw new NotImplementedException("Issue 5: CCR Liberty jobs (BootloaderLibertyIsOld)");
+            var info = LibertyDeviceInfo;
+            return info != null && new[] { info.Cu, info.Hs, info.Cu2, info.Hs2 }.Any(unit => unit != null && unit.BootVersion.IsOld(MinBootloaderVersion(unit.DeviceType)));
+        }
+
+        /// <summary>
+        /// The selected firmware's minimum bootloader for a CCR unit type, else its general one.
+        /// </summary>
+        private static BprotVersion MinBootloaderVersion(DeviceType deviceType)
+        {
+            var firmware = SelectedFirmware;
+            if (firmware == null)
+                return null;
+            BprotVersion min;
+            switch (deviceType)
+            {
+                case DeviceType.CCR_CU: min = firmware.MinBootloaderVersionCu; break;
+                case DeviceType.CCR_CU15: min = firmware.MinBootloaderVersionCu15; break;
+                case DeviceType.CCR_HS3T: min = firmware.MinBootloaderVersionHst; break;
+                default: min = firmware.MinBootloaderVersionHs; break;
+            }
+            return min ?? firmware.MinBootloaderVersion;
         }
     }
 }

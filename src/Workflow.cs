@@ -259,9 +259,9 @@ namespace Alvotra.FirmwareManager
                                 }
                                 else // no file and no internet
                                 {
-                                    // The path here is null or empty, so FileInfo gets no usable
-                                    // filename.
-                                    var fileInfo = new System.IO.FileInfo(Engine.SelectedFWFileName);
+                                    // The path here is null, so the message names the package
+                                    // the selected firmware would have been downloaded to.
+                                    var fileInfo = new System.IO.FileInfo(Engine.SelectedZipFileName);
                                     var result = MessageBox.Show(string.Format(
                                         "Could not find {0}", fileInfo.Name), "Error",
                                         MessageBoxButtons.OK, MessageBoxIcon.Hand);

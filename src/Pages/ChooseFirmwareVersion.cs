@@ -213,7 +213,7 @@ namespace Alvotra.FirmwareManager.Pages
                 }
 
             if (comboBox.Items.Count > 0)
-                comboBox.SelectedIndex = Engine.SelectedFirmwareIndex <= Engine.SelectedProduct.Firmware.Length ? Engine.SelectedFirmwareIndex : 0;
+                comboBox.SelectedIndex = Engine.SelectedFirmwareIndex < comboBox.Items.Count ? Engine.SelectedFirmwareIndex : 0;
             // The combo box starts visible only if "Previous" was the saved choice. After that,
             // RadioButton_CheckedChanged controls it.
             comboBox.Visible = Engine.FirmwareVersion == Engine.FwVersion.Previous;

@@ -16,7 +16,7 @@ namespace Alvotra.FirmwareManager.Properties {
         ///   Text file whose first line is the newest manager version and whose second line, if
         ///   any, is its release time.
         /// </summary>
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://update.alvotra.com/alretec/version.txt")]
         public string fwManagerLatestVersionUrl {
             get {
@@ -27,7 +27,7 @@ namespace Alvotra.FirmwareManager.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://update.alvotra.com/alretec/AlreTecSetup.exe")]
         public string fwManagerUrl {
             get {
@@ -38,7 +38,7 @@ namespace Alvotra.FirmwareManager.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://update.alvotra.com/alretec/products.json")]
         public string productsUrl {
             get {
@@ -49,7 +49,7 @@ namespace Alvotra.FirmwareManager.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://update.alvotra.com/alretec/api/reportFailure")]
         public string reportFailureUrl {
             get {
@@ -63,7 +63,7 @@ namespace Alvotra.FirmwareManager.Properties {
         /// <summary>
         ///   "test" also lists the test firmware builds.
         /// </summary>
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("world")]
         public string fwManagerMode {
             get {

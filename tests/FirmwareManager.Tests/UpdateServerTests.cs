@@ -1,0 +1,275 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Alvotra.FirmwareManager.Tests
+{
+    /// <summary>
+    /// Issue 3 against the update server stand-in on 127.0.0.1: start online, manager update,
+    /// firmware versions and downloads, release notes, failure reports, and the rules they rest on.
+    /// The stand-in runs as the entry assembly, version 1.0.0.0 (see StandIn).
+    /// </summary>
+    public class UpdateServerTests
+    {
+        private const string NoUpdate = "1.0";
+
+        private static void ToFirmwareVersion(WizardHarness h, string product)
+        {
+            h.WaitForPage(PageId.ChooseCurrentProduct);
+            WizardShellTests.ChooseProduct(h, product);
+            h.WaitForPage(PageId.ChooseAction);
+            h.Next();
+            h.WaitForPage(PageId.ChooseFirmwareVersion);
+        }
+
+        private static string[] Versions(WizardHarness h)
+        {
+            // The list of previous versions, shown or not: each entry is "<version> (<date>)[ TEST]".
+            return h.Ui(() => h.Form.Pages[PageId.ChooseFirmwareVersion].Controls.OfType<ComboBox>().Single().Items.Cast<string>().Select(v => v.Substring(0, v.IndexOf(' '))).ToArray());
+        }
+
+        private static void ChoosePrevious(WizardHarness h, string version)
+        {
+            h.Ui(() =>
+            {
+                h.Find<RadioButton>(rb => rb.Text == "Previous").Checked = true;
+                var combo = h.Find<ComboBox>();
+                combo.SelectedIndex = combo.Items.Cast<string>().ToList().FindIndex(v => v.StartsWith(version + " "));
+            });
+            h.Next();
+        }
+
+        [Fact]
+        public void OnlineStartDownloadsProductsAndSkipsTheUpdatePagesWithoutANewerVersion()
+        {
+            using (var site = new StandIn(NoUpdate))
+            using (var h = WizardHarness.Start(null, site.Url))
+            {
+                h.WaitForPage(PageId.ChooseCurrentProduct);
+                Assert.Equal(new[] { "Freedom (dive computer)", "Freedom3 (dive computer)", "CCR Liberty (closed circuit rebreather)" }, h.Texts().ToArray());
+                Assert.Contains(site.Url + "firmware/FD_1.5.210.zip", File.ReadAllText(Path.Combine(Engine.CfgPath, Engine.ProductsFileName)));
+                Assert.True(h.Form.Pages[PageId.CheckManagerUpdate].Suppress);
+                Assert.True(h.Form.Pages[PageId.DownloadManager].Suppress);
+                Assert.DoesNotContain("Page: CheckInternet", h.Log);
+            }
+        }
+
+        [Fact]
+        public void NewerManagerIsShownAndTickedDownloadsAndStartsTheSetupThenExits()
+        {
+            using (var site = new StandIn("1.1\n2025-05-12 10:30:00\n"))
+            using (var h = WizardHarness.Start(null, site.Url))
+            using (var setup = new SetupFolder())
+            {
+                var marker = Path.Combine(h.Root, "setup.ran");
+                Environment.SetEnvironmentVariable("ALRETEC_SETUP_MARKER", marker);
+                h.WaitForPage(PageId.CheckManagerUpdate);
+                Assert.Contains("New version: 1.1", h.Texts());
+                Assert.Contains("Released: 12.05.2025 10:30:00", h.Texts());
+                Assert.True(h.Find<CheckBox>().Checked);
+
+                h.Next();
+                StandIn.WaitForExit(h);
+                h.WaitFor(() => File.Exists(marker), "the setup stand-in to run");
+                Assert.Contains(Path.Combine(setup.Path, "AlreTecSetup.exe"), File.ReadAllText(marker));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(site.Folder, "AlreTecSetup.exe")), File.ReadAllBytes(Path.Combine(setup.Path, "AlreTecSetup.exe")));
+                Assert.Contains("The application is updating to ver. 1.1", h.Log);
+            }
+        }
+
+        [Fact]
+        public void UntickedUpdateGoesOnWithTheWizard()
+        {
+            using (var site = new StandIn("1.1"))
+            using (var h = WizardHarness.Start(null, site.Url))
+            {
+                h.WaitForPage(PageId.CheckManagerUpdate);
+                Assert.DoesNotContain(h.Texts(), t => t.StartsWith("Released"));
+                h.Ui(() => h.Find<CheckBox>().Checked = false);
+                h.Next();
+                h.WaitForPage(PageId.ChooseCurrentProduct);
+                Assert.False(Engine.UpdateApp);
+            }
+        }
+
+        [Fact]
+        public void ChosenVersionIsDownloadedWithProgressAndUnpackedIntoTheSlots()
+        {
+            using (var site = new StandIn(NoUpdate))
+            using (var h = WizardHarness.Start(null, site.Url))
+            {
+                ToFirmwareVersion(h, "Freedom3");
+                Assert.StartsWith("The latest (internet download, version 3.1.72, 04.11.2024)", h.Find<RadioButton>(rb => rb.Checked).Text);
+                Assert.Equal(new[] { "3.0.50", "3.1.72" }, Versions(h));
+
+                ChoosePrevious(h, "3.0.50");
+                h.WaitFor(() => h.Page != PageId.ChooseFirmwareVersion && h.Page != PageId.DownloadFirmware, "the download");
+                var progress = h.Ui(() => h.Form.Pages[PageId.DownloadFirmware].Controls.OfType<Label>().First().Text);
+                var package = File.ReadAllBytes(Path.Combine(site.Folder, "firmware", "FD_3.0.50.zip"));
+                Assert.Equal(string.Format("100% ({0:N0} of {0:N0} bytes)", package.Length), progress);
+                var unpacked = Path.Combine(Engine.FirmwarePath, "Firmware", "FD_3.0.50");
+                Assert.Equal(package, File.ReadAllBytes(unpacked + ".zip"));
+                Assert.Equal(Path.Combine(unpacked, "FD3.bin.enc"), Engine.SelectedFilename);
+                Assert.Equal(Path.Combine(unpacked, "FD3_BOOTUPD.bin.enc"), Engine.BootloaderFilename);
+            }
+        }
+
+        [Fact]
+        public void OfflineOnlyDownloadedPackagesAreListedAndUsed()
+        {
+            using (var h = WizardHarness.Start(_ =>
+            {
+                File.WriteAllText(Path.Combine(Engine.CfgPath, Engine.ProductsFileName), File.ReadAllText(StandIn.SamplePath("products.json")).Replace("{base}", WizardHarness.Offline));
+                Directory.CreateDirectory(Path.Combine(Engine.FirmwarePath, "Firmware"));
+                File.Copy(StandIn.SamplePath("firmware/FD_1.4.180.zip"), Path.Combine(Engine.FirmwarePath, "Firmware", "FD_1.4.180.zip"));
+            }))
+            {
+                h.WaitForPage(PageId.CheckInternet);
+                h.Next();
+                ToFirmwareVersion(h, "Freedom (");
+                Assert.False(h.Find<RadioButton>(rb => rb.Text.StartsWith("The latest")).Enabled);
+                Assert.Equal(new[] { "1.4.180" }, Versions(h));
+
+                ChoosePrevious(h, "1.4.180");
+                h.WaitFor(() => h.Page != PageId.ChooseFirmwareVersion, "the next page");
+                Assert.Equal(Path.Combine(Engine.FirmwarePath, "Firmware", "FD_1.4.180", "FD.bin.enc"), Engine.SelectedFilename);
+                Assert.Empty(h.Dialogs);
+            }
+        }
+
+        [Fact]
+        public void MissingPackageWhenTheServerIsGoneKeepsTheVersionChoiceAndListsTheLocalOnes()
+        {
+            using (var site = new StandIn(NoUpdate))
+            using (var h = WizardHarness.Start(_ =>
+            {
+                Properties.Settings.Default.fwManagerMode = "test";
+                Directory.CreateDirectory(Path.Combine(Engine.FirmwarePath, "Firmware"));
+                File.Copy(StandIn.SamplePath("firmware/FD_1.4.180.zip"), Path.Combine(Engine.FirmwarePath, "Firmware", "FD_1.4.180.zip"));
+            }, site.Url))
+            {
+                ToFirmwareVersion(h, "Freedom (");
+                Assert.StartsWith("The latest (internet download, version 1.6.230, 10.02.2025, TEST)", h.Find<RadioButton>(rb => rb.Checked).Text);
+                site.Stop();
+                h.Next();
+                h.WaitFor(() => h.Dialogs.Count == 1, "the error");
+                Assert.Equal("Error: Could not find FD_1.6.230.zip", h.Dialogs[0]);
+                h.WaitForPage(PageId.ChooseFirmwareVersion);
+                Assert.Equal(new[] { "1.4.180" }, Versions(h));
+                Assert.Single(h.Dialogs);
+            }
+        }
+
+        /// <summary>Picks the file in the "From file" dialog as a user would: types its path and presses Open.</summary>
+        private static void PickFile(WizardHarness h, string path)
+        {
+            h.Answer = dialog =>
+            {
+                var open = dialog.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "Open");
+                if (open == null)
+                    return null;
+                dialog.Controls.OfType<ComboBox>().First(c => c.Text == "").Text = path;
+                open.PerformClick();
+                return DialogResult.OK;
+            };
+            h.Ui(() => h.Find<Button>(b => b.Text == "File").PerformClick());
+        }
+
+        [Fact]
+        public void ReleaseNotesButtonShowsForAPackageWithNotesAndOpensThem()
+        {
+            using (var site = new StandIn(NoUpdate))
+            using (var h = WizardHarness.Start(null, site.Url))
+            {
+                var opened = Path.Combine(h.Root, "opened.txt");
+                var bin = h.Dir("bin");
+                File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + opened + "\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+                Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+                ToFirmwareVersion(h, "Freedom (");
+                h.Ui(() => h.Find<RadioButton>(rb => rb.Text == "From file").Checked = true);
+
+                PickFile(h, Path.Combine(site.Folder, "firmware", "FD_1.4.180.zip"));
+                Assert.Contains("File: FD.bin.enc", h.Texts());
+                Assert.Null(h.Find<Button>(b => b.Text == "&Release notes"));
+
+                PickFile(h, Path.Combine(site.Folder, "firmware", "FD_1.5.210.zip"));
+                Assert.Contains("Build: 210", h.Texts());
+                h.Ui(() => h.Find<Button>(b => b.Text == "&Release notes").PerformClick());
+                h.WaitFor(() => File.Exists(opened), "the release notes to open");
+                Assert.Equal(Path.Combine(site.Folder, "firmware", "FD_1.5.210", "ReleaseNotes.txt"), File.ReadAllText(opened).Trim());
+            }
+        }
+
+        [Fact]
+        public void ReportButtonSendsTheLogAndShowsTheFeedbackId()
+        {
+            using (var site = new StandIn(NoUpdate))
+            using (var h = WizardHarness.Start(null, site.Url))
+            {
+                h.WaitForPage(PageId.ChooseCurrentProduct);
+                Engine.SelectProduct("7044");
+                // The report dialog is filled once and Send pressed after this answer, so that the
+                // harness can answer Send's message box; None keeps the dialog open till then.
+                h.Answer = dialog =>
+                {
+                    var send = dialog.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "Send");
+                    if (send == null || dialog.Tag != null)
+                        return send == null ? (DialogResult?)null : DialogResult.None;
+                    dialog.Tag = "filled";
+                    var boxes = dialog.Controls.OfType<TextBox>().ToList();
+                    boxes[0].Text = "diver@example.com";
+                    boxes[1].Text = "A Diver";
+                    boxes[2].Text = "It stopped.";
+                    dialog.BeginInvoke(new Action(send.PerformClick));
+                    return DialogResult.None;
+                };
+                var log = File.ReadAllBytes(Logger.LogFileName);
+                h.Ui(() =>
+                {
+                    var button = PageTools.CreateErrorReportButton(new System.Drawing.Point(0, 200));
+                    h.Form.Wizard.SelectedPage.Controls.Add(button);
+                    button.Visible = true;
+                    h.Form.BeginInvoke(new Action(button.PerformClick));
+                });
+
+                h.WaitFor(() => h.Dialogs.Any(d => d.Contains("Feedback id")) && h.Ui(() => Application.OpenForms.Count) == 1, "the answer");
+                Assert.Equal("Report a problem: Report 1 received with a log of " + log.Length + " bytes.\nFeedback id: 1", h.Dialogs.Last());
+                Assert.Equal(log, File.ReadAllBytes(Path.Combine(site.Folder, "reports", "1.log")));
+                var fields = File.ReadAllText(Path.Combine(site.Folder, "reports", "1.json"));
+                Assert.Contains("\"email\":\"diver@example.com\"", fields);
+                Assert.Contains("\"product\":\"Freedom3\"", fields);
+            }
+        }
+
+        [Theory]
+        [InlineData("3.1.0.0", "3.2", true)]
+        [InlineData("3.1.0.0", "3.1", false)]
+        [InlineData("3.1.0.0", "3.1.0.1", true)]
+        [InlineData("3.1.0.0", "4", true)]
+        [InlineData("3.1.0.0", "3.0.9", false)]
+        [InlineData("3.1.0.0", "next", false)]
+        public void ManagerVersionIsNewerOnlyWhenItsNumbersAre(string current, string last, bool newer)
+        {
+            Assert.Equal(newer, Utils.CompareVersions(current, last));
+        }
+
+        [Fact]
+        public void ProductsFileReadsUnknownNamesAsUnknownAndTestBuildsOnlyInTestMode()
+        {
+            using (var h = WizardHarness.Start(_ => File.WriteAllText(Path.Combine(Engine.CfgPath, Engine.ProductsFileName), @"[
+ {""id"":""7011"",""name"":""Freedom"",""type"":""FD"",""licence"":true,""colour"":""red"",""communication"":[""Basic"",""Bluetooth""],
+  ""firmware"":[{""version"":""1.4.180"",""released"":""2024-03-01"",""mode"":""World""},{""version"":""1.6.230"",""released"":""2025-02-10"",""mode"":""Test""},{""version"":""1.5.210"",""released"":""2024-09-16"",""mode"":""Beta""}]}]")))
+            {
+                Engine.ReadProducts();
+                var product = Engine.products.Single();
+                Assert.Equal(new[] { CommunicationMethod.Basic, CommunicationMethod.Unknown }, product.CommunicationMethodList.ToArray());
+                Assert.Equal(FirmwareMode.Unknown, product.Firmware[2].Mode);
+                Assert.Equal("1.5.210", product.LatestFirmware("world").VersionString);
+                Assert.Equal("1.6.230", product.LatestFirmware("test").VersionString);
+            }
+        }
+    }
+}
