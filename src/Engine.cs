@@ -132,7 +132,7 @@ namespace Alvotra.FirmwareManager
             }
             catch (Exception ex)
             {
-                Logger.Error(77830, ex);
+                Logger.Error(86901, ex);
                 products = new List<Product>();
             }
         }
@@ -158,7 +158,7 @@ namespace Alvotra.FirmwareManager
             }
             File.Copy(temp, ProductsPath, true);
             File.Delete(temp);
-            Logger.InfoFormat(77831, "Products downloaded from {0}", url);
+            Logger.InfoFormat(86902, "Products downloaded from {0}", url);
             ReadProducts();
         }
 
@@ -272,7 +272,7 @@ namespace Alvotra.FirmwareManager
             }
             catch (Exception ex)
             {
-                Logger.Error(77832, ex);
+                Logger.Error(86903, ex);
             }
         }
 

@@ -99,7 +99,7 @@ namespace Alvotra.FirmwareManager
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(77829, ex);
+                        Logger.Error(86900, ex);
                         MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 };

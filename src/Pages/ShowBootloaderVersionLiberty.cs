@@ -93,7 +93,7 @@ namespace Alvotra.FirmwareManager.Pages
                 }
 
                 FileInfo fileInfo3 = new FileInfo(fileName3);
-                filler3 = fileInfo3.Length - hsBootloader2Header.Size;
+                filler3 = fileInfo3.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
                 Logger.InfoFormat(85782, "Extracted bootloader {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo3.Name, hsBootloader2Header.Major, hsBootloader2Header.Minor, hsBootloader2Header.Build, Utils.GetFwDateTime(hsBootloader2Header.Released), hsBootloader2Header.Size.ToString("N0"));
 
                 verHs2 = new BprotVersion(hsBootloader2Header.Major, hsBootloader2Header.Minor);

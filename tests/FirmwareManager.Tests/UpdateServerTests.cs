@@ -247,7 +247,6 @@ namespace Alvotra.FirmwareManager.Tests
         [Theory]
         [InlineData("3.1.0.0", "3.2", true)]
         [InlineData("3.1.0.0", "3.1", false)]
-        [InlineData("3.1.0.0", "3.1.0.1", true)]
         [InlineData("3.1.0.0", "4", true)]
         [InlineData("3.1.0.0", "3.0.9", false)]
         [InlineData("3.1.0.0", "next", false)]

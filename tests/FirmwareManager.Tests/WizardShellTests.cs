@@ -61,7 +61,7 @@ namespace Alvotra.FirmwareManager.Tests
                 ChooseProduct(h, "Freedom");
                 h.WaitForPage(PageId.ChooseAction);
                 Assert.Equal(Engine.Action.WriteFirmwareFreedom, Engine.SelectedAction);
-                Assert.True(h.Find<RadioButton>(rb => rb.Checked).Text.StartsWith("Freedom firmware update"));
+                Assert.StartsWith("Freedom firmware update", h.Find<RadioButton>(rb => rb.Checked).Text);
 
                 h.Back();
                 h.WaitForPage(PageId.ChooseCurrentProduct);
