@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Alvotra.FirmwareManager.Properties;
@@ -189,12 +190,21 @@ namespace Alvotra.FirmwareManager.Tests
             }
         }
 
+        /// <summary>
+        /// Pages set controls from their workers, and Mono's WinForms and libgdiplus may then use
+        /// Xlib from two threads at once; that corrupts memory unless Xlib was told to expect
+        /// threads before its first call.
+        /// </summary>
+        [DllImport("libX11.so.6")]
+        private static extern int XInitThreads();
+
         private static Control UiControl
         {
             get
             {
                 if (ui == null)
                 {
+                    XInitThreads();
                     var ready = new ManualResetEvent(false);
                     var thread = new Thread(() =>
                     {
