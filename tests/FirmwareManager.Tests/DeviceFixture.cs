@@ -20,6 +20,7 @@ namespace Alvotra.FirmwareManager.Tests
         public readonly string State = Path.Combine(Path.GetTempPath(), "fwm-unit-" + Guid.NewGuid().ToString("N"));
 
         public string Port { get; private set; }
+        private static int lastPort = 39;
         private Process socat;
 
         public DeviceFixture()
@@ -39,9 +40,11 @@ namespace Alvotra.FirmwareManager.Tests
 
         public void Plug(params string[] arguments)
         {
-            int n = 40;
+            // A port name is not used twice in a run, so an uploader left from an earlier test
+            // cannot open the port of a later test's unit.
+            int n = Interlocked.Increment(ref lastPort);
             while (File.Exists("/dev/ttyUSB" + n) || Directory.Exists("/dev/ttyUSB" + n))
-                n++;
+                n = Interlocked.Increment(ref lastPort);
             Port = "/dev/ttyUSB" + n;
             var command = string.Format("python3 {0} --state {1} {2} --log {1}/device.log", Path.Combine(Repo, "stubs/Device/device.py"), State, string.Join(" ", arguments));
             socat = Process.Start(new ProcessStartInfo("socat", string.Format("pty,raw,echo=0,link={0} \"EXEC:{1}\"", Port, command)) { UseShellExecute = false });

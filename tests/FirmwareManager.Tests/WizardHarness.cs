@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Alvotra.FirmwareManager.Properties;
@@ -190,30 +189,26 @@ namespace Alvotra.FirmwareManager.Tests
             }
         }
 
-        /// <summary>
-        /// Pages set controls from their workers, and Mono's WinForms and libgdiplus may then use
-        /// Xlib from two threads at once; that corrupts memory unless Xlib was told to expect
-        /// threads before its first call.
-        /// </summary>
-        [DllImport("libX11.so.6")]
-        private static extern int XInitThreads();
-
         private static Control UiControl
         {
             get
             {
                 if (ui == null)
                 {
-                    XInitThreads();
                     var ready = new ManualResetEvent(false);
                     var thread = new Thread(() =>
                     {
                         ui = new Control();
                         ui.Handle.ToString();
                         ready.Set();
-                        // A test of the manager update ends the loop with Application.Exit.
+                        // A test of the manager update ends the loop with Application.Exit, which
+                        // also takes the thread's synchronization context; without it the pages'
+                        // workers would report from pool threads.
                         while (true)
+                        {
+                            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                             Application.Run();
+                        }
                     });
                     thread.IsBackground = true;
                     thread.SetApartmentState(ApartmentState.STA);
