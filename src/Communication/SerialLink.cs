@@ -29,11 +29,6 @@ namespace Alvotra.FirmwareManager.Communication
             port.Open();
         }
 
-        public string PortName
-        {
-            get { return port.PortName; }
-        }
-
         /// <summary>
         /// Frames the payload and writes the frame chunk bytes at a time with a pause of delayUs
         /// microseconds between the chunks. Whatever came in before is dropped, so a late answer
