@@ -13,14 +13,17 @@ namespace Alvotra.FirmwareManager
     public static class PageTools
     {
         /// <summary>
-        /// Sets Visible on the control's own thread, so workers may call it.
+        /// Sets Visible on the UI thread through the control's form, so workers may call it: under
+        /// Mono a hidden control has no window yet, and setting it or invoking through it from a
+        /// worker makes its window on the worker's thread, never drawn nor clicked.
         /// </summary>
         public static void SetVisible(Control control, bool value)
         {
             if (control == null)
                 return;
-            if (control.InvokeRequired)
-                control.Invoke(new Action(() => control.Visible = value));
+            var form = control.FindForm();
+            if (form != null && form.InvokeRequired)
+                form.Invoke(new Action(() => control.Visible = value));
             else
                 control.Visible = value;
         }

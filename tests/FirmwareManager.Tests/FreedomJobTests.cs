@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -8,7 +9,8 @@ using Xunit;
 namespace Alvotra.FirmwareManager.Tests
 {
     /// <summary>
-    /// The Freedom jobs through the real wizard, offline, with the device stand-in plugged in.
+    /// The Freedom jobs through the real wizard, offline, with the device stand-in plugged in; a
+    /// failed upload is reported to the update server stand-in.
     /// </summary>
     public class FreedomJobTests
     {
@@ -236,11 +238,13 @@ namespace Alvotra.FirmwareManager.Tests
         }
 
         [Fact]
-        public void CorruptImageIsRefusedAndRetriedSlower()
+        public void CorruptImageIsRefusedReportedFromThePageAndRetriedSlower()
         {
+            using (var site = new StandIn("1.0"))
             using (var unit = DeviceFixture.Plugged(Freedom))
             using (var h = Start())
             {
+                Engine.ReportFailureUrl = site.Url + "api/reportFailure";
                 ChooseAction(h, "Freedom firmware update");
                 var image = Image(h, "FD.bin.enc", "--type FREEDOM --version 2.4.0 --size 3000");
                 var bytes = File.ReadAllBytes(image);
@@ -253,6 +257,36 @@ namespace Alvotra.FirmwareManager.Tests
                 h.WaitForPage(PageId.UploadFile, 30);
                 Assert.Contains("Error uploading.", h.Texts());
                 Assert.Contains("The unit refused BPROT_MSG_WRITE_FINISH: BPROT_MSG_FWCRCERROR", h.Log);
+
+                // The page's own button, shown by its worker, must have its window on the UI
+                // thread: one made on the worker's thread is never drawn and takes no click.
+                h.WaitFor(() => h.Find<Button>(b => b.Text == "Report a problem") != null, "the report button");
+                var button = h.Find<Button>(b => b.Text == "Report a problem");
+                Assert.False(h.Ui(() => button.InvokeRequired));
+                // The report dialog is filled once and Send pressed after this answer, so that the
+                // harness can answer Send's message box; None keeps the dialog open till then.
+                h.Answer = dialog =>
+                {
+                    var send = dialog.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "Send");
+                    if (send == null || dialog.Tag != null)
+                        return send == null ? (DialogResult?)null : DialogResult.None;
+                    dialog.Tag = "filled";
+                    var boxes = dialog.Controls.OfType<TextBox>().ToList();
+                    boxes[0].Text = "diver@example.com";
+                    boxes[1].Text = "A Diver";
+                    boxes[2].Text = "It stopped.";
+                    dialog.BeginInvoke(new Action(send.PerformClick));
+                    return DialogResult.None;
+                };
+                var log = File.ReadAllBytes(Logger.LogFileName);
+                h.Ui(() => h.Form.BeginInvoke(new Action(button.PerformClick)));
+
+                h.WaitFor(() => h.Dialogs.Any(d => d.Contains("Feedback id")) && h.Ui(() => Application.OpenForms.Count) == 1, "the answer");
+                Assert.Equal("Report a problem: Report 1 received with a log of " + log.Length + " bytes.\nFeedback id: 1", h.Dialogs.Last());
+                Assert.Equal(log, File.ReadAllBytes(Path.Combine(site.Folder, "reports", "1.log")));
+                var fields = File.ReadAllText(Path.Combine(site.Folder, "reports", "1.json"));
+                Assert.Contains("\"email\":\"diver@example.com\"", fields);
+                Assert.Contains("\"product\":\"Freedom\"", fields);
                 h.Next();
 
                 // Back to the version page, which goes on by itself to a slower try.

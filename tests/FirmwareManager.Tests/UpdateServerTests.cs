@@ -8,7 +8,7 @@ namespace Alvotra.FirmwareManager.Tests
 {
     /// <summary>
     /// Issue 3 against the update server stand-in on 127.0.0.1: start online, manager update,
-    /// firmware versions and downloads, release notes, failure reports, and the rules they rest on.
+    /// firmware versions and downloads, release notes, and the rules they rest on.
     /// The stand-in runs as the entry assembly, version 1.0.0.0 (see StandIn).
     /// </summary>
     public class UpdateServerTests
@@ -200,47 +200,6 @@ namespace Alvotra.FirmwareManager.Tests
                 h.Ui(() => h.Find<Button>(b => b.Text == "&Release notes").PerformClick());
                 h.WaitFor(() => File.Exists(opened), "the release notes to open");
                 Assert.Equal(Path.Combine(site.Folder, "firmware", "FD_1.5.210", "ReleaseNotes.txt"), File.ReadAllText(opened).Trim());
-            }
-        }
-
-        [Fact]
-        public void ReportButtonSendsTheLogAndShowsTheFeedbackId()
-        {
-            using (var site = new StandIn(NoUpdate))
-            using (var h = WizardHarness.Start(null, site.Url))
-            {
-                h.WaitForPage(PageId.ChooseCurrentProduct);
-                Engine.SelectProduct("7044");
-                // The report dialog is filled once and Send pressed after this answer, so that the
-                // harness can answer Send's message box; None keeps the dialog open till then.
-                h.Answer = dialog =>
-                {
-                    var send = dialog.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "Send");
-                    if (send == null || dialog.Tag != null)
-                        return send == null ? (DialogResult?)null : DialogResult.None;
-                    dialog.Tag = "filled";
-                    var boxes = dialog.Controls.OfType<TextBox>().ToList();
-                    boxes[0].Text = "diver@example.com";
-                    boxes[1].Text = "A Diver";
-                    boxes[2].Text = "It stopped.";
-                    dialog.BeginInvoke(new Action(send.PerformClick));
-                    return DialogResult.None;
-                };
-                var log = File.ReadAllBytes(Logger.LogFileName);
-                h.Ui(() =>
-                {
-                    var button = PageTools.CreateErrorReportButton(new System.Drawing.Point(0, 200));
-                    h.Form.Wizard.SelectedPage.Controls.Add(button);
-                    button.Visible = true;
-                    h.Form.BeginInvoke(new Action(button.PerformClick));
-                });
-
-                h.WaitFor(() => h.Dialogs.Any(d => d.Contains("Feedback id")) && h.Ui(() => Application.OpenForms.Count) == 1, "the answer");
-                Assert.Equal("Report a problem: Report 1 received with a log of " + log.Length + " bytes.\nFeedback id: 1", h.Dialogs.Last());
-                Assert.Equal(log, File.ReadAllBytes(Path.Combine(site.Folder, "reports", "1.log")));
-                var fields = File.ReadAllText(Path.Combine(site.Folder, "reports", "1.json"));
-                Assert.Contains("\"email\":\"diver@example.com\"", fields);
-                Assert.Contains("\"product\":\"Freedom3\"", fields);
             }
         }
 
