@@ -64,7 +64,9 @@ namespace Alvotra.FirmwareManager
 
         public static void SetVisible(Form form, Control ctrl, bool value)
         {
-            if (ctrl.InvokeRequired)
+            // Asks the form: under Mono a hidden control with no window yet answers false on a
+            // worker, which would then make the control's window on its own thread.
+            if (form.InvokeRequired)
             {
                 var d = new SetVisibleCallback(SetVisible);
                 form.Invoke(d, new object[] { form, ctrl, value });

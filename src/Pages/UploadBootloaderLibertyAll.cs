@@ -563,7 +563,7 @@ namespace Alvotra.FirmwareManager.Pages
             {
                 Width = 580,
                 Location = new Point(0, currentRow + 10),
-                Height = 25
+                Height = 30
             };
             _resultText.Font = new Font(_resultText.Font.FontFamily.Name, 16);
             currentRow += (_resultText.Height + 10);

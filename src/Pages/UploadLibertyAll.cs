@@ -495,7 +495,7 @@ namespace Alvotra.FirmwareManager.Pages
 			{
 				Width = 580,
 				Location = new System.Drawing.Point(0, y + 10),
-				Height = 25
+				Height = 30
 			};
 			_resultText.Font = new System.Drawing.Font(_resultText.Font.FontFamily.Name, 16);
 

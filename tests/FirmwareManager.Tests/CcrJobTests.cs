@@ -114,6 +114,13 @@ namespace Alvotra.FirmwareManager.Tests
             }
         }
 
+        /// <summary>Whether the page's label with this text is as tall as its font needs: Mono draws nothing in a shorter one.</summary>
+        private static bool Fits(WizardHarness h, string text)
+        {
+            var label = h.Find<Label>(l => l.Text == text);
+            return h.Ui(() => label.Height >= label.PreferredHeight);
+        }
+
         [Fact]
         public void AllAtOnceWritesBothHandsetsThenBothControlUnits()
         {
@@ -135,6 +142,31 @@ namespace Alvotra.FirmwareManager.Tests
                 Assert.Equal(File.ReadAllBytes(Engine.SelectedHstFilename), unit.Held("firmware.bin", "1.0"));
                 h.Next();
                 h.WaitFor(() => h.Closed, "the wizard to close");
+            }
+        }
+
+        [Fact]
+        public void AllAtOnceFailureShowsItsResultAndAReportButton()
+        {
+            // The second control unit's image is damaged: the unit refuses it at WRITE_FINISH.
+            using (var unit = DeviceFixture.Plugged(Cu15, Hs1, Cu2, "--unit 1.0 CCR_HS3T 1.2 1.0"))
+            using (var h = Start())
+            {
+                PickPackage(h, "CU.bin.enc CCR_CU main 1.4.2", "CU15.bin.enc CCR_CU15 main 1.4.3", "HS3O.bin.enc CCR_HS3 main 1.4.1", "HS3T.bin.enc CCR_HS3T main 1.4.4");
+                var bytes = File.ReadAllBytes(Engine.SelectedFilename);
+                bytes[200] ^= 0xFF;
+                File.WriteAllBytes(Engine.SelectedFilename, bytes);
+                h.WaitForPage(PageId.ShowFwVersionLiberty);
+                h.Next();
+
+                h.WaitForPage(PageId.UploadLibertyAll, 60, nextAllowed: false);
+                h.WaitFor(() => h.Texts().Contains("Error uploading.") && h.Find<Button>(b => b.Text == "Report a problem") != null, "the error and its report button", 60);
+                Assert.Equal(new[] { "0", "1.0" }, Written(unit));
+                // The worker shows the button; its window must still be made on the UI thread,
+                // or it is never drawn and takes no click.
+                var button = h.Find<Button>(b => b.Text == "Report a problem");
+                Assert.False(h.Ui(() => button.InvokeRequired));
+                Assert.True(Fits(h, "Error uploading."));
             }
         }
 
@@ -175,6 +207,7 @@ namespace Alvotra.FirmwareManager.Tests
 
                 h.WaitForPage(PageId.UploadBootloaderLibertyAll, 60);
                 Assert.Contains("Bootloader upload successful.", h.Texts());
+                Assert.True(Fits(h, "Bootloader upload successful."));
                 Assert.Equal(2, h.Texts().Count(t => t == "Success"));
                 Assert.Equal(2, Regex.Matches(File.ReadAllText(Path.Combine(unit.State, "device.log")), "RUNFW").Count);
                 Assert.Equal(new[] { "0", "cable" }, Written(unit));
