@@ -19,10 +19,7 @@ namespace Alvotra.FirmwareManager {
 
         public const uint SP_COPY_DELETESOURCE = 1u;
         public const uint SP_COPY_REPLACEONLY = 2u;
-        /// <summary>
-        /// Shares the value 1 with SP_COPY_DELETESOURCE, so the two flags cannot be told apart.
-        /// </summary>
-        public const uint SP_COPY_NOOVERWRITE = 1u;
+        public const uint SP_COPY_NOOVERWRITE = 8u;
         public const uint SP_COPY_OEMINF_CATALOG_ONLY = 262144u;
 
         /// <summary>

@@ -195,12 +195,13 @@ namespace Alvotra.FirmwareManager
                                     if (Engine.SelectedProduct != null && Engine.SelectedProduct.Id == "7044" && fn.StartsWith("FD3_BOOTUPD", StringComparison.InvariantCulture))
                                         Engine.BootloaderFilename = Path.Combine(dir, entry.FileName);
 
-                                    // The "FD." prefix, dot included, keeps "FD_BOOTUPD" and
-                                    // "FD3..." entries out of the 7011 firmware slot.
+                                    // The "FD." and "FD3." prefixes, dot included, keep the
+                                    // bootloader entries and the other model's image out of the
+                                    // firmware slot.
                                     if (Engine.SelectedProduct != null && Engine.SelectedProduct.Id == "7011" && fn.StartsWith("FD.", StringComparison.InvariantCulture))
                                         Engine.SelectedFilename = Path.Combine(dir, entry.FileName);
 
-                                    if (Engine.SelectedProduct != null && Engine.SelectedProduct.Id == "7044" && fn.StartsWith("FD3", StringComparison.InvariantCulture))
+                                    if (Engine.SelectedProduct != null && Engine.SelectedProduct.Id == "7044" && fn.StartsWith("FD3.", StringComparison.InvariantCulture))
                                         Engine.SelectedFilename = Path.Combine(dir, entry.FileName);
 
                                     break;

@@ -104,13 +104,16 @@ namespace Alvotra.FirmwareManager
 
         /// <summary>
         /// Counts as first only when this is the first non-suppressed page in Pages order. If every
-        /// page is suppressed, the result is false.
+        /// page is suppressed, or the page is not in a WizardForm, the result is false.
         /// </summary>
         public bool IsFirstPage
         {
             get
             {
-                foreach (WizardPage p in MainParent.Pages.Values)
+                WizardForm mainParent = MainParent;
+                if (mainParent == null)
+                    return false;
+                foreach (WizardPage p in mainParent.Pages.Values)
                 {
                     if (!p.Suppress)
                     {

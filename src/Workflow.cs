@@ -552,6 +552,7 @@ namespace Alvotra.FirmwareManager
                             Logger.ErrorFormat(77827, "{0}", ex);
                             pages[PageId.CheckManagerUpdate].Suppress = true;
                             pages[PageId.DownloadManager].Suppress = true;
+                            pages[PageId.CheckInternet].Suppress = false;
                         }
                         // Priority order: first the manager update, then the configuration
                         // warning, then device detection.

@@ -509,9 +509,12 @@ namespace Alvotra.FirmwareManager.Pages
                     labelSize4.Text = String.Format("Size: {0:N0} B", header2.Size);
                     groupBox4.Visible = true;
                     // When the CU box is not shown, the CU 1.5 box is moved into the left column
-                    // so the top row has no gap. Only X changes; Y stays at the top row.
+                    // so the top row has no gap; else it goes back to the right column. Only X
+                    // changes; Y stays at the top row.
                     if (!groupBox.Visible)
                         groupBox4.Location = new Point(140, groupBox4.Location.Y);
+                    else
+                        groupBox4.Location = new Point(340, groupBox4.Location.Y);
                 }
 
 
@@ -739,6 +742,7 @@ namespace Alvotra.FirmwareManager.Pages
             Engine.SelectedFilename = null;
             Engine.SelectedCu15Filename = null;
             Engine.SelectedHsFilename = null;
+            Engine.SelectedHstFilename = null;
             Engine.SelectedFWFileName = null;
         }
     }

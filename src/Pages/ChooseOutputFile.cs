@@ -58,6 +58,7 @@ namespace Alvotra.FirmwareManager.Pages
                 fileName = sfd.FileName;
                 labelFilename.Text = fileName;
             }
+            sfd.Dispose();
         }
 
         protected override bool OnPageCommit()

@@ -91,6 +91,7 @@ namespace Alvotra.FirmwareManager.Pages
 
         private void DownloadCallbackCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             AllowNext = true;
             MainParent.Wizard.NextPage(null, false);
         }
@@ -109,6 +110,8 @@ namespace Alvotra.FirmwareManager.Pages
             if (unzipState == ZipTools.UnzipState.BadPassword)
             {
                 MessageBox.Show("Bad password", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                AllowBack = true;
+                return false;
             }
 
             return true;

@@ -80,6 +80,15 @@ namespace Alvotra.FirmwareManager.Pages
 
         private void DownloadCallbackCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
+            // A failed or cancelled download takes the error route back to the update check, and
+            // the commit starts nothing.
+            if (e.Error != null || e.Cancelled)
+            {
+                Logger.ErrorFormat(86904, "The download failed: {0}", e.Error);
+                MessageBox.Show("The download failed", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MainParent.ErrorFlag = true;
+            }
             AllowNext = true;
             MainParent.Wizard.NextPage(null, false);
         }
@@ -87,6 +96,8 @@ namespace Alvotra.FirmwareManager.Pages
         protected override bool OnPageCommit()
         {
             string filename;
+            if (MainParent.ErrorFlag)
+                return true;
 
             try
             {

@@ -104,12 +104,12 @@ namespace Alvotra.FirmwareManager.Pages
 			{
 				if (!ComPortTools.SelectComPort(MainParent.Uploader, out _))
 				{
-					resultText.Text = "Device not found.";
-					resultText.ForeColor = System.Drawing.Color.Red;
-					Logger.ErrorFormat(77775, "{0}", resultText.Text);
+					ThreadHelper.SetText(MainParent, resultText, "Device not found.");
+					ThreadHelper.SetColor(MainParent, resultText, System.Drawing.Color.Red);
+					Logger.ErrorFormat(77775, "{0}", ThreadHelper.GetText(MainParent, resultText));
 					MainParent.ErrorFlag = true;
-					IsFinishPage = false;
-					AllowNext = true;
+					ThreadHelper.SetIsFinishPage(MainParent, this, false);
+					ThreadHelper.SetAllowNext(MainParent, this, true);
 					return;
 				}
 
@@ -179,6 +179,7 @@ namespace Alvotra.FirmwareManager.Pages
 								Logger.InfoFormat(77779, "{0}", resultText.Text);
 								info.Text = "An error was detected on running the firmware.";
 								Logger.ErrorFormat(77780, "{0}", info.Text);
+								MainParent.Uploader.ClosePort();
 								Engine.FreedomDone = true;
 								AllowNext = true;
 								return;

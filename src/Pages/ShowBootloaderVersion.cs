@@ -25,12 +25,21 @@ namespace Alvotra.FirmwareManager.Pages
             try
             {
                 MainParent.Uploader.DisableRouting();
-                if (!MainParent.Uploader.GetStatusInfo(out statusInfo)) return;
+                if (!MainParent.Uploader.GetStatusInfo(out statusInfo))
+                {
+                    MainParent.Uploader.ClosePort();
+                    MainParent.ErrorFlag = true;
+                    AllowNext = true;
+                    return;
+                }
                 MainParent.Uploader.ClosePort();
             }
             catch (Exception ex)
             {
+                MainParent.Uploader.ClosePort();
                 MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MainParent.ErrorFlag = true;
+                AllowNext = true;
                 return;
             }
 

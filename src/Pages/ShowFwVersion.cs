@@ -28,22 +28,28 @@ namespace Alvotra.FirmwareManager.Pages
                 return;
             }
 
-            // Routing is turned off before the status query. The port is closed only on success.
-            // If the query fails or throws, the page returns with Next still closed and ErrorFlag
-            // unset.
+            // Routing is turned off before the status query, and the port is closed after it. If
+            // the query fails or throws, the page sets ErrorFlag and opens Next for the error
+            // route.
             BPROT_STATUSINFO statusinfo;
             try
             {
                 MainParent.Uploader.DisableRouting();
                 if (!MainParent.Uploader.GetStatusInfo(out statusinfo))
                 {
+                    MainParent.Uploader.ClosePort();
+                    MainParent.ErrorFlag = true;
+                    AllowNext = true;
                     return;
                 }
                 MainParent.Uploader.ClosePort();
             }
             catch (Exception ex)
             {
+                MainParent.Uploader.ClosePort();
                 MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MainParent.ErrorFlag = true;
+                AllowNext = true;
                 return;
             }
 

@@ -104,24 +104,28 @@ namespace Alvotra.FirmwareManager.Pages
             {
                 DeviceType devtype;
 
-                // This runs on the worker thread, so the label and flag updates below happen off
+                // This runs on the worker thread, so the label and flag updates below go through
                 // the UI thread.
                 if (!ComPortTools.SelectComPort(MainParent.Uploader, out devtype))
                 {
-                    resultText.Text = @"Device not found.";
-                    resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x12FE0, "{0}", resultText.Text);
+                    ThreadHelper.SetText(MainParent, resultText, @"Device not found.");
+                    ThreadHelper.SetColor(MainParent, resultText, Color.Red);
+                    Logger.ErrorFormat(0x12FE0, "{0}", ThreadHelper.GetText(MainParent, resultText));
                     MainParent.ErrorFlag = true;
-                    IsFinishPage = false;
-                    AllowNext = true;
+                    ThreadHelper.SetIsFinishPage(MainParent, this, false);
+                    ThreadHelper.SetAllowNext(MainParent, this, true);
                     return;
                 }
                 var filename = Engine.GetDeviceBootloaderFilename(devtype);
                 // The bootloader is written only for the Freedom firmware action with a known file
-                // name; otherwise the port is just closed and no progress is reported.
+                // name; otherwise nothing is written and the page shows the upload as failed.
                 if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && !String.IsNullOrEmpty(filename))
                 {
                     MainParent.Uploader.WriteFirmware(filename, worker);
+                }
+                else
+                {
+                    worker.Report(0, 0, 0);
                 }
                 MainParent.Uploader.ClosePort();
             }

@@ -125,7 +125,8 @@ namespace Alvotra.FirmwareManager.Pages
 
         private void Bw2_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            ProgressChanged(_bw2, _bw3, _progressBar2, e.ProgressPercentage, _label2, _result2);
+            // Without a CU2 the chain goes on to CU1, as in Bw2_DoWork.
+            ProgressChanged(_bw2, Engine.LibertyDeviceInfo.Cu2 == null ? _bw4 : _bw3, _progressBar2, e.ProgressPercentage, _label2, _result2);
         }
 
         /// <summary>
@@ -275,12 +276,14 @@ namespace Alvotra.FirmwareManager.Pages
                     // last block; the page already shows the result text and has been refreshed,
                     // since this handler blocks the UI thread that raised ProgressChanged.
                     Thread.Sleep(1000);
-                    // If the unit cannot be started, the page stops here without setting ErrorFlag
-                    // or starting the next unit.
+                    // If the unit cannot be started, the page stops here with ErrorFlag set and Next
+                    // allowed, without starting the next unit.
                     if (!MainParent.Uploader.RunFirmware())
                     {
                         ThreadHelper.SetText(MainParent, _resultText, "An error was detected on running the bootloader.");
                         Logger.WarnFormat(85789, "{0}", ThreadHelper.GetText(MainParent, _resultText));
+                        MainParent.ErrorFlag = true;
+                        ThreadHelper.SetAllowNext(MainParent, this, true);
                         return;
                     }
 

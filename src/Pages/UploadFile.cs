@@ -117,7 +117,7 @@ namespace Alvotra.FirmwareManager.Pages
         }
 
         /// <summary>
-        /// Runs on the worker thread, yet it sets label text and page flags directly.
+        /// Runs on the worker thread; label text and page flags are set through the UI thread.
         /// </summary>
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -127,25 +127,31 @@ namespace Alvotra.FirmwareManager.Pages
                 DeviceType deviceType;
                 if (ComPortTools.SelectComPort(MainParent.Uploader, out deviceType) == false)
                 {
-                    resultText.Text = "Device not found.";
-                    resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(85792, "{0}", resultText.Text);
+                    ThreadHelper.SetText(MainParent, resultText, "Device not found.");
+                    ThreadHelper.SetColor(MainParent, resultText, Color.Red);
+                    Logger.ErrorFormat(85792, "{0}", ThreadHelper.GetText(MainParent, resultText));
                     MainParent.ErrorFlag = true;
-                    IsFinishPage = false;
-                    AllowNext = true;
+                    ThreadHelper.SetIsFinishPage(MainParent, this, false);
+                    ThreadHelper.SetAllowNext(MainParent, this, true);
                     return;
                 }
 
                 // An empty name means no file for this device type, so nothing is written and the
-                // port is just closed.
+                // page shows the upload as failed.
                 String devFile = Engine.GetDeviceFilename(deviceType);
 
                 if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && !string.IsNullOrEmpty(devFile))
                 {
+                    // The progress handler closes the port after the last report and may open it
+                    // again, so the worker leaves it alone once the write is done.
                     MainParent.Uploader.WriteFirmware(devFile, worker);
 
                 }
-                MainParent.Uploader.ClosePort();
+                else
+                {
+                    MainParent.Uploader.ClosePort();
+                    worker.Report(0, 0, 0);
+                }
             }
             catch (Exception exc)
             {
@@ -234,6 +240,7 @@ namespace Alvotra.FirmwareManager.Pages
                             Logger.InfoFormat(77796, "{0}", resultText.Text);
                             info.Text = "An error was detected on running the firmware.";
                             Logger.WarnFormat(77797, "{0}", info.Text);
+                            MainParent.Uploader.ClosePort();
                             Engine.FreedomDone = true;
                             IsFinishPage = true;
                             AllowNext = true;

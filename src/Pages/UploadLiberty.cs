@@ -151,11 +151,11 @@ namespace Alvotra.FirmwareManager.Pages
                 DeviceType devtype;
                 if (!ComPortTools.SelectComPort(MainParent.Uploader, out devtype))
                 {
-                    _resultText.Text = @"Device not found.";
-                    _resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x12FE9, "{0}", _resultText.Text);
-                    AllowNext = true;
-                    IsFinishPage = false;
+                    ThreadHelper.SetText(MainParent, _resultText, @"Device not found.");
+                    ThreadHelper.SetColor(MainParent, _resultText, Color.Red);
+                    Logger.ErrorFormat(0x12FE9, "{0}", ThreadHelper.GetText(MainParent, _resultText));
+                    ThreadHelper.SetAllowNext(MainParent, this, true);
+                    ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     MainParent.ErrorFlag = true;
                     return;
                 }
@@ -260,10 +260,10 @@ namespace Alvotra.FirmwareManager.Pages
         void Bw2_DoWork(object sender, DoWorkEventArgs e)
         {
             var worker = sender as WriteBackgroundWorker;
-            // With neither handset file name set, the handset step ends without reporting
-            // progress, so the second bar stays at zero.
+            // With neither handset file name set, the handset step reports a failed upload.
             if (String.IsNullOrEmpty(Engine.SelectedHsFilename) && String.IsNullOrEmpty(Engine.SelectedHstFilename))
             {
+                worker.Report(0, 0, 0);
                 return;
             }
             try
@@ -271,11 +271,11 @@ namespace Alvotra.FirmwareManager.Pages
                 DeviceType devtype;
                 if (!ComPortTools.SelectComPort(MainParent.Uploader, out devtype))
                 {
-                    _resultText.Text = @"Device not found.";
-                    _resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x12FED, "{0}", _resultText.Text);
-                    AllowNext = true;
-                    IsFinishPage = false;
+                    ThreadHelper.SetText(MainParent, _resultText, @"Device not found.");
+                    ThreadHelper.SetColor(MainParent, _resultText, Color.Red);
+                    Logger.ErrorFormat(0x12FED, "{0}", ThreadHelper.GetText(MainParent, _resultText));
+                    ThreadHelper.SetAllowNext(MainParent, this, true);
+                    ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     MainParent.ErrorFlag = true;
                     return;
                 }
@@ -303,12 +303,13 @@ namespace Alvotra.FirmwareManager.Pages
                 // decides which firmware file is written.
                 if (!MainParent.Uploader.GetStatusInfo(out statusinfo))
                 {
-                    _resultText.Text = @"No connection (CCR_HS)";
-                    _resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x13C88, "{0}", _resultText.Text);
-                    AllowNext = true;
-                    IsFinishPage = false;
+                    ThreadHelper.SetText(MainParent, _resultText, @"No connection (CCR_HS)");
+                    ThreadHelper.SetColor(MainParent, _resultText, Color.Red);
+                    Logger.ErrorFormat(0x13C88, "{0}", ThreadHelper.GetText(MainParent, _resultText));
+                    ThreadHelper.SetAllowNext(MainParent, this, true);
+                    ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     MainParent.ErrorFlag = true;
+                    MainParent.Uploader.ClosePort();
                     return;
                 }
                 Logger.InfoFormat(0x13C89, "Connected handset: {0}", statusinfo.devtype);

@@ -138,7 +138,8 @@ namespace Alvotra.FirmwareManager.Pages
 
 		private void Bw2_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
-			ProgressChanged(_bw2, _bw3, _progressBar2, e.ProgressPercentage, _label2, _result2);
+			// Without a CU2 the chain goes on to CU1, as in Bw2_DoWork.
+			ProgressChanged(_bw2, Engine.LibertyDeviceInfo.Cu2 == null ? _bw4 : _bw3, _progressBar2, e.ProgressPercentage, _label2, _result2);
 		}
 
 		private void Bw3_DoWork(object sender, DoWorkEventArgs e)

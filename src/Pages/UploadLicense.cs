@@ -104,12 +104,12 @@ namespace Alvotra.FirmwareManager.Pages
 
                 if (!ComPortTools.SelectComPort(MainParent.Uploader, out devtype))
                 {
-                    resultText.Text = @"Device not found.";
-                    resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x12FF2, "{0}", resultText.Text);
+                    ThreadHelper.SetText(MainParent, resultText, @"Device not found.");
+                    ThreadHelper.SetColor(MainParent, resultText, Color.Red);
+                    Logger.ErrorFormat(0x12FF2, "{0}", ThreadHelper.GetText(MainParent, resultText));
                     MainParent.ErrorFlag = true;
-                    IsFinishPage = false;
-                    AllowNext = true;
+                    ThreadHelper.SetIsFinishPage(MainParent, this, false);
+                    ThreadHelper.SetAllowNext(MainParent, this, true);
                     return;
                 }
                 // The licence is written only for the WriteLicence action with a licence selected;
@@ -212,6 +212,7 @@ namespace Alvotra.FirmwareManager.Pages
                             Logger.ErrorFormat(0x12FF6, "{0}", resultText.Text);
                             info.Text = @"An error was detected on running the firmware.";
                             Logger.ErrorFormat(0x12FF7, "{0}", info.Text);
+                            MainParent.Uploader.ClosePort();
                             Engine.FreedomDone = true; // done;
                             AllowNext = true;
                             return;

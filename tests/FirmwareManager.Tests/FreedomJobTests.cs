@@ -98,35 +98,61 @@ namespace Alvotra.FirmwareManager.Tests
             }
         }
 
+        /// <summary>
+        /// Stores the images as the downloaded package of the previous version (minimum bootloader
+        /// 1.2), picks that version and goes on from the bootloader page of the 1.0 unit.
+        /// </summary>
+        private static void UploadBootloaderFromPackage(WizardHarness h, params string[] images)
+        {
+            var package = Path.Combine(Engine.FirmwarePath, "Firmware", "FD_2.3.0.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(package));
+            using (var zip = new ZipFile())
+            {
+                foreach (var image in images)
+                    zip.AddFile(image, "");
+                zip.Save(package);
+            }
+            ChooseAction(h, "Freedom firmware update");
+            h.WaitForPage(PageId.ChooseFirmwareVersion);
+            h.Ui(() => h.Find<RadioButton>(rb => rb.Text == "Previous").Checked = true);
+            h.Next();
+
+            h.WaitForPage(PageId.ShowBootloaderVersion);
+            Assert.Contains("Min. bootloader version: 1.2 | Device | FREEDOM: | Bootloader version: 1.0", Text(h));
+            h.Next();
+            h.WaitForPage(PageId.UploadBootloader, 30);
+        }
+
         [Fact]
         public void OldBootloaderIsUpdatedFromDownloadedPackageFirst()
         {
             using (var unit = DeviceFixture.Plugged(Freedom))
             using (var h = Start())
             {
-                var package = Path.Combine(Engine.FirmwarePath, "Firmware", "FD_2.3.0.zip");
-                Directory.CreateDirectory(Path.GetDirectoryName(package));
-                using (var zip = new ZipFile())
-                {
-                    zip.AddFile(Image(h, "FD.bin.enc", "--type FREEDOM --version 2.3.0 --size 2000"), "");
-                    zip.AddFile(Image(h, "FD_BOOTUPD.bin.enc", "--type FREEDOM --subsystem bootloader --version 1.2 --size 800"), "");
-                    zip.Save(package);
-                }
-                ChooseAction(h, "Freedom firmware update");
-                h.WaitForPage(PageId.ChooseFirmwareVersion);
-                h.Ui(() => h.Find<RadioButton>(rb => rb.Text == "Previous").Checked = true);
-                h.Next();
-
-                h.WaitForPage(PageId.ShowBootloaderVersion);
-                Assert.Contains("Min. bootloader version: 1.2 | Device | FREEDOM: | Bootloader version: 1.0", Text(h));
-                h.Next();
-                h.WaitForPage(PageId.UploadBootloader, 30);
+                UploadBootloaderFromPackage(h, Image(h, "FD.bin.enc", "--type FREEDOM --version 2.3.0 --size 2000"),
+                    Image(h, "FD_BOOTUPD.bin.enc", "--type FREEDOM --subsystem bootloader --version 1.2 --size 800"));
                 Assert.Contains("Upload successful.", h.Texts());
                 h.Next();
                 h.WaitForPage(PageId.ShowFwVersion);
                 Assert.Contains("Bootloader version: 1.2", h.Texts());
                 Assert.Equal(0x0102, unit.Status("bver"));
                 Assert.Equal(0x0201, unit.Status("fver"));
+            }
+        }
+
+        [Fact]
+        public void OldBootloaderWithoutAnImageInThePackageIsAnErrorToGoOnFrom()
+        {
+            using (var unit = DeviceFixture.Plugged(Freedom))
+            using (var h = Start())
+            {
+                UploadBootloaderFromPackage(h, Image(h, "FD.bin.enc", "--type FREEDOM --version 2.3.0 --size 2000"));
+                Assert.Contains("Error uploading.", h.Texts());
+                // The error route goes on by the version page to the firmware upload.
+                h.Next();
+                h.WaitForPage(PageId.UploadFile, 30);
+                Assert.Contains("Upload successful.", h.Texts());
+                Assert.Equal(0x0100, unit.Status("bver"));
             }
         }
 

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
+using Ionic.Zip;
 using Xunit;
 
 namespace Alvotra.FirmwareManager.Tests
@@ -56,11 +59,36 @@ namespace Alvotra.FirmwareManager.Tests
             }
         }
 
+        /// <summary>A server that has the file (HEAD) but refuses to send it (GET: 503).</summary>
+        private static HttpListener Refusing(out string url)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            listener.BeginGetContext(Answer, listener);
+            return listener;
+        }
+
+        private static void Answer(IAsyncResult result)
+        {
+            var listener = (HttpListener)result.AsyncState;
+            var context = listener.EndGetContext(result);
+            listener.BeginGetContext(Answer, listener);
+            context.Response.StatusCode = context.Request.HttpMethod == "HEAD" ? 200 : 503;
+            context.Response.Close();
+        }
+
         [Fact]
         public void NewerManagerIsShownAndTickedDownloadsAndStartsTheSetupThenExits()
         {
+            string refusingUrl;
             using (var site = new StandIn("1.1\n2025-05-12 10:30:00\n"))
-            using (var h = WizardHarness.Start(null, site.Url))
+            using (var refusing = Refusing(out refusingUrl))
+            using (var h = WizardHarness.Start(_ => Properties.Settings.Default.fwManagerUrl = refusingUrl + "AlreTecSetup.exe", site.Url))
             using (var setup = new SetupFolder())
             {
                 var marker = Path.Combine(h.Root, "setup.ran");
@@ -70,6 +98,14 @@ namespace Alvotra.FirmwareManager.Tests
                 Assert.Contains("Released: 12.05.2025 10:30:00", h.Texts());
                 Assert.True(h.Find<CheckBox>().Checked);
 
+                // A download that fails goes back to the update check and starts nothing.
+                h.Next();
+                h.WaitFor(() => h.Dialogs.Count == 1, "the error");
+                Assert.Equal("Error: The download failed", h.Dialogs[0]);
+                h.WaitForPage(PageId.CheckManagerUpdate);
+                Assert.DoesNotContain("is starting", h.Log);
+
+                Properties.Settings.Default.fwManagerUrl = site.Url + "AlreTecSetup.exe";
                 h.Next();
                 StandIn.WaitForExit(h);
                 h.WaitFor(() => File.Exists(marker), "the setup stand-in to run");
@@ -100,9 +136,30 @@ namespace Alvotra.FirmwareManager.Tests
             using (var site = new StandIn(NoUpdate))
             using (var h = WizardHarness.Start(null, site.Url))
             {
+                // The latest package is locked with a password that the user does not know.
+                var latest = Path.Combine(site.Folder, "firmware", "FD_3.1.72.zip");
+                using (var locked = new ZipFile { Password = "secret" })
+                {
+                    using (var original = ZipFile.Read(latest))
+                        foreach (var entry in original)
+                        {
+                            var bytes = new MemoryStream();
+                            entry.Extract(bytes);
+                            locked.AddEntry(entry.FileName, bytes.ToArray());
+                        }
+                    locked.Save(latest);
+                }
                 ToFirmwareVersion(h, "Freedom3");
                 Assert.StartsWith("The latest (internet download, version 3.1.72, 04.11.2024)", h.Find<RadioButton>(rb => rb.Checked).Text);
                 Assert.Equal(new[] { "3.0.50", "3.1.72" }, Versions(h));
+
+                h.Next();
+                h.WaitFor(() => h.Dialogs.Count == 2 && h.Ui(() => Application.OpenForms.Count) == 1, "the password and the error");
+                Assert.Equal("Error: Bad password", h.Dialogs[1]);
+                Assert.Equal(PageId.DownloadFirmware, h.Page);
+                Assert.True(h.Ui(() => h.Form.Wizard.SelectedPage.AllowBack));
+                h.Back();
+                h.WaitForPage(PageId.ChooseFirmwareVersion);
 
                 ChoosePrevious(h, "3.0.50");
                 h.WaitFor(() => h.Page != PageId.ChooseFirmwareVersion && h.Page != PageId.DownloadFirmware, "the download");
@@ -200,6 +257,20 @@ namespace Alvotra.FirmwareManager.Tests
                 h.Ui(() => h.Find<Button>(b => b.Text == "&Release notes").PerformClick());
                 h.WaitFor(() => File.Exists(opened), "the release notes to open");
                 Assert.Equal(Path.Combine(site.Folder, "firmware", "FD_1.5.210", "ReleaseNotes.txt"), File.ReadAllText(opened).Trim());
+
+                // Back and forth forgets the unpacked images, not the picked file: Next unpacks it
+                // again, and a file damaged meanwhile keeps the wizard on this page.
+                h.Back();
+                h.WaitForPage(PageId.ChooseAction);
+                h.Next();
+                h.WaitForPage(PageId.ChooseFirmwareVersion);
+                h.Ui(() => h.Find<RadioButton>(rb => rb.Text == "From file").Checked = true);
+                File.WriteAllText(Path.Combine(site.Folder, "firmware", "FD_1.5.210.zip"), "damaged");
+                var before = h.Dialogs.Count;
+                h.Next();
+                h.WaitFor(() => h.Dialogs.Count > before && h.Ui(() => Application.OpenForms.Count) == 1, "the error");
+                Assert.Equal("Error: Could not find FD_1.5.210.zip or the file is corrupted or the file is intended for another device", h.Dialogs.Last());
+                Assert.Equal(PageId.ChooseFirmwareVersion, h.Page);
             }
         }
 

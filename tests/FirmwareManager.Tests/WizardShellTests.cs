@@ -117,6 +117,12 @@ namespace Alvotra.FirmwareManager.Tests
                 Assert.Equal(Path.Combine(dir, "FD_2.1.0", "FD_BOOTUPD.bin.enc"), Engine.GetDeviceBootloaderFilename(DeviceType.FREEDOM));
                 Assert.True(Engine.ExistsReleaseNotes());
 
+                // A Freedom3 bootloader entry after the image does not take the image slot.
+                Engine.SelectedProduct = new Product { Id = "7044" };
+                Assert.Equal(ZipTools.UnzipState.Ok, ZipTools.UnZipFile(Package(dir, "FD_3.1.0.zip", "FD3.bin.enc", "FD3_BOOTUPD.bin.enc")));
+                Assert.Equal(Path.Combine(dir, "FD_3.1.0", "FD3.bin.enc"), Engine.GetDeviceFilename(DeviceType.FREEDOM3));
+                Assert.Equal(Path.Combine(dir, "FD_3.1.0", "FD3_BOOTUPD.bin.enc"), Engine.GetDeviceBootloaderFilename(DeviceType.FREEDOM3));
+
                 Engine.SelectProduct("8000");
                 Engine.SelectAction(Engine.Action.WriteFirmwareLibertyCu);
                 var ccr = Package(dir, "liberty_1.4.2.zip", "CU.bin.enc", "CU15.bin.enc", "HS3O.bin.enc", "HS3T.bin.enc", "CU_BOOTUPD.bin.enc", "CU15_BOOTUPD.bin.enc", "HS3O_BOOTUPD.bin.enc", "HS3T_BOOTUPD.bin.enc");
