@@ -110,7 +110,7 @@ namespace Alvotra.FirmwareManager.Pages
                 {
                     ThreadHelper.SetText(MainParent, resultText, @"Device not found.");
                     ThreadHelper.SetColor(MainParent, resultText, Color.Red);
-                    Logger.ErrorFormat(0x12FE0, "{0}", ThreadHelper.GetText(MainParent, resultText));
+                    Logger.ErrorFormat(77792, "{0}", ThreadHelper.GetText(MainParent, resultText));
                     MainParent.ErrorFlag = true;
                     ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     ThreadHelper.SetAllowNext(MainParent, this, true);
@@ -132,7 +132,7 @@ namespace Alvotra.FirmwareManager.Pages
             catch (Exception ex)
             {
                 MainParent.ErrorFlag = true;
-                Logger.Error(0x12FE1, ex);
+                Logger.Error(77793, ex);
                 if (worker != null)
                 {
                     // A report with zero bytes to send is the error signal that bw_ProgressChanged
@@ -157,7 +157,7 @@ namespace Alvotra.FirmwareManager.Pages
                     resultText.Text = @"Error uploading.";
                     resultText.ForeColor = Color.Red;
                     Refresh();
-                    Logger.ErrorFormat(0x12FE2, "{0}", resultText.Text);
+                    Logger.ErrorFormat(77794, "{0}", resultText.Text);
                     MainParent.Uploader.IncDelays();
                     MainParent.ErrorFlag = true;
                     Engine.FreedomDone = false;
@@ -171,7 +171,7 @@ namespace Alvotra.FirmwareManager.Pages
                 // reported repeatedly, such as 30, 30, 30, from being logged more than once.
                 if (e.ProgressPercentage % 10 == 0 && e.ProgressPercentage != lastPercentage)
                 {
-                    Logger.InfoFormat(0x13005, "{0}", label.Text);
+                    Logger.InfoFormat(77829, "{0}", label.Text);
                     lastPercentage = e.ProgressPercentage;
                 }
                 // Success is taken from the bar reaching 100 with no error raised earlier; this
@@ -182,7 +182,7 @@ namespace Alvotra.FirmwareManager.Pages
                     info.Text = @"";
 
                     Refresh();
-                    Logger.InfoFormat(0x12FE7, "{0}", resultText.Text);
+                    Logger.InfoFormat(77799, "{0}", resultText.Text);
                     IsFinishPage = false;
                     Engine.FreedomDone = false;
                     MainParent.ErrorFlag = false;
@@ -192,7 +192,7 @@ namespace Alvotra.FirmwareManager.Pages
             }
             catch (Exception ex)
             {
-                Logger.Error(0x12FE8, ex);
+                Logger.Error(77800, ex);
                 MainParent.ErrorFlag = true;
                 AllowNext = true;
                 IsFinishPage = false;

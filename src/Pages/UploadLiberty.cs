@@ -153,7 +153,7 @@ namespace Alvotra.FirmwareManager.Pages
                 {
                     ThreadHelper.SetText(MainParent, _resultText, @"Device not found.");
                     ThreadHelper.SetColor(MainParent, _resultText, Color.Red);
-                    Logger.ErrorFormat(0x12FE9, "{0}", ThreadHelper.GetText(MainParent, _resultText));
+                    Logger.ErrorFormat(77801, "{0}", ThreadHelper.GetText(MainParent, _resultText));
                     ThreadHelper.SetAllowNext(MainParent, this, true);
                     ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     MainParent.ErrorFlag = true;
@@ -182,7 +182,7 @@ namespace Alvotra.FirmwareManager.Pages
             catch (Exception ex)
             {
                 MainParent.ErrorFlag = true;
-                Logger.Error(0x12FEA, ex);
+                Logger.Error(77802, ex);
                 if (worker != null)
                 {
                     worker.Report(0, 0, 0);
@@ -201,7 +201,7 @@ namespace Alvotra.FirmwareManager.Pages
                     _label.Text = String.Empty;
                     _resultText.Text = @"Error uploading.";
                     _resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x12FEB, "{0}", _resultText.Text);
+                    Logger.ErrorFormat(77803, "{0}", _resultText.Text);
                     MainParent.ErrorFlag = true;
                     AllowNext = true;
                     IsFinishPage = false;
@@ -211,7 +211,7 @@ namespace Alvotra.FirmwareManager.Pages
                 _label.Text = String.Format("{0}% ({1:N0} of {2:N0} bytes)", e.ProgressPercentage, worker.BytesSent, worker.BytesToSend);
                 if (e.ProgressPercentage % 10 == 0 && e.ProgressPercentage != _lastPercentage)
                 {
-                    Logger.InfoFormat(0x13006, "CU: {0}", _label.Text);
+                    Logger.InfoFormat(77830, "CU: {0}", _label.Text);
                     _lastPercentage = e.ProgressPercentage;
                 }
                 // When the control unit finishes, this worker is cancelled and disposed, and the
@@ -234,7 +234,7 @@ namespace Alvotra.FirmwareManager.Pages
                             {
                                 _resultText.Text = @"Upload successful.";
                                 _resultText.ForeColor = Color.Black;
-                                Logger.InfoFormat(0x14F26, "{0}", _resultText.Text);
+                                Logger.InfoFormat(85798, "{0}", _resultText.Text);
                                 Engine.Liberty2Done = true;
                                 AllowNext = true;
                                 IsFinishPage = true;
@@ -249,7 +249,7 @@ namespace Alvotra.FirmwareManager.Pages
             }
             catch (Exception ex)
             {
-                Logger.Error(0x12FEC, ex);
+                Logger.Error(77804, ex);
                 MainParent.ErrorFlag = true;
                 AllowNext = true;
                 IsFinishPage = false;
@@ -273,7 +273,7 @@ namespace Alvotra.FirmwareManager.Pages
                 {
                     ThreadHelper.SetText(MainParent, _resultText, @"Device not found.");
                     ThreadHelper.SetColor(MainParent, _resultText, Color.Red);
-                    Logger.ErrorFormat(0x12FED, "{0}", ThreadHelper.GetText(MainParent, _resultText));
+                    Logger.ErrorFormat(77805, "{0}", ThreadHelper.GetText(MainParent, _resultText));
                     ThreadHelper.SetAllowNext(MainParent, this, true);
                     ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     MainParent.ErrorFlag = true;
@@ -305,14 +305,14 @@ namespace Alvotra.FirmwareManager.Pages
                 {
                     ThreadHelper.SetText(MainParent, _resultText, @"No connection (CCR_HS)");
                     ThreadHelper.SetColor(MainParent, _resultText, Color.Red);
-                    Logger.ErrorFormat(0x13C88, "{0}", ThreadHelper.GetText(MainParent, _resultText));
+                    Logger.ErrorFormat(81032, "{0}", ThreadHelper.GetText(MainParent, _resultText));
                     ThreadHelper.SetAllowNext(MainParent, this, true);
                     ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     MainParent.ErrorFlag = true;
                     MainParent.Uploader.ClosePort();
                     return;
                 }
-                Logger.InfoFormat(0x13C89, "Connected handset: {0}", statusinfo.devtype);
+                Logger.InfoFormat(81033, "Connected handset: {0}", statusinfo.devtype);
                 var filename = Engine.GetDeviceFilename(statusinfo.devtype);
                 _lastPercentage = 0;
                 MainParent.Uploader.WriteFirmware(filename, worker);
@@ -321,7 +321,7 @@ namespace Alvotra.FirmwareManager.Pages
             catch (Exception ex)
             {
                 MainParent.ErrorFlag = true;
-                Logger.Error(0x12FEE, ex);
+                Logger.Error(77806, ex);
                 if (worker != null)
                 {
                     worker.Report(0, 0, 0);
@@ -341,7 +341,7 @@ namespace Alvotra.FirmwareManager.Pages
                     _label2.Text = String.Empty;
                     _resultText.Text = @"Error uploading.";
                     _resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x14F27, "{0}", _resultText.Text);
+                    Logger.ErrorFormat(85799, "{0}", _resultText.Text);
                     MainParent.ErrorFlag = true;
                     AllowNext = true;
                     IsFinishPage = false;
@@ -351,14 +351,14 @@ namespace Alvotra.FirmwareManager.Pages
                 _label2.Text = String.Format("{0}% ({1:N0} of {2:N0} bytes)", e.ProgressPercentage, worker.BytesSent, worker.BytesToSend);
                 if (e.ProgressPercentage % 10 == 0 && e.ProgressPercentage != _lastPercentage)
                 {
-                    Logger.InfoFormat(0x13007, "HS: {0}", _label2.Text);
+                    Logger.InfoFormat(77831, "HS: {0}", _label2.Text);
                     _lastPercentage = e.ProgressPercentage;
                 }
                 if ((_progressBar2.Value >= 100) && (!MainParent.ErrorFlag))
                 {
                     _resultText.Text = @"Upload successful.";
                     _resultText.ForeColor = Color.Black;
-                    Logger.InfoFormat(0x14F28, "{0}", _resultText.Text);
+                    Logger.InfoFormat(85800, "{0}", _resultText.Text);
                     MainParent.Uploader.ClosePort();
                     AllowNext = true;
                     // Each successful handset upload completes one side: the first marks
@@ -376,7 +376,7 @@ namespace Alvotra.FirmwareManager.Pages
             }
             catch (Exception ex)
             {
-                Logger.Error(0x12FF1, ex);
+                Logger.Error(77809, ex);
                 MainParent.ErrorFlag = true;
                 AllowNext = true;
                 IsFinishPage = false;

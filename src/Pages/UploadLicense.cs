@@ -106,7 +106,7 @@ namespace Alvotra.FirmwareManager.Pages
                 {
                     ThreadHelper.SetText(MainParent, resultText, @"Device not found.");
                     ThreadHelper.SetColor(MainParent, resultText, Color.Red);
-                    Logger.ErrorFormat(0x12FF2, "{0}", ThreadHelper.GetText(MainParent, resultText));
+                    Logger.ErrorFormat(77810, "{0}", ThreadHelper.GetText(MainParent, resultText));
                     MainParent.ErrorFlag = true;
                     ThreadHelper.SetIsFinishPage(MainParent, this, false);
                     ThreadHelper.SetAllowNext(MainParent, this, true);
@@ -125,7 +125,7 @@ namespace Alvotra.FirmwareManager.Pages
             catch (Exception ex)
             {
                 MainParent.ErrorFlag = true;
-                Logger.Error(0x12FF3, ex);
+                Logger.Error(77811, ex);
                 if (worker != null)
                 {
                     // Zero bytes to send is the error signal that the progress handler turns into
@@ -148,7 +148,7 @@ namespace Alvotra.FirmwareManager.Pages
                     label.Text = String.Empty;
                     resultText.Text = @"Error uploading.";
                     resultText.ForeColor = Color.Red;
-                    Logger.ErrorFormat(0x12FF4, "{0}", resultText.Text);
+                    Logger.ErrorFormat(77812, "{0}", resultText.Text);
                     MainParent.ErrorFlag = true;
                     Engine.FreedomDone = false;
                     AllowNext = true;
@@ -160,7 +160,7 @@ namespace Alvotra.FirmwareManager.Pages
             }
             catch (Exception ex)
             {
-                Logger.Error(0x12FF9, ex);
+                Logger.Error(77817, ex);
                 MainParent.ErrorFlag = true;
                 AllowNext = true;
                 IsFinishPage = false;
@@ -198,7 +198,7 @@ namespace Alvotra.FirmwareManager.Pages
                         {
                             resultText.Text = @"Device not found.";
                             resultText.ForeColor = Color.Red;
-                            Logger.ErrorFormat(0x12FF5, "{0}", resultText.Text);
+                            Logger.ErrorFormat(77813, "{0}", resultText.Text);
                             MainParent.ErrorFlag = true;
                             IsFinishPage = false;
                             AllowNext = true;
@@ -209,9 +209,9 @@ namespace Alvotra.FirmwareManager.Pages
                         if (!MainParent.Uploader.RunFirmware())
                         {
                             resultText.Text = @"Upload successful.";
-                            Logger.ErrorFormat(0x12FF6, "{0}", resultText.Text);
+                            Logger.ErrorFormat(77814, "{0}", resultText.Text);
                             info.Text = @"An error was detected on running the firmware.";
-                            Logger.ErrorFormat(0x12FF7, "{0}", info.Text);
+                            Logger.ErrorFormat(77815, "{0}", info.Text);
                             MainParent.Uploader.ClosePort();
                             Engine.FreedomDone = true; // done;
                             AllowNext = true;
@@ -221,7 +221,7 @@ namespace Alvotra.FirmwareManager.Pages
                         Thread.Sleep(4000);
                     }
                     resultText.Text = @"Upload successful.";
-                    Logger.InfoFormat(0x12FF8, "{0}", resultText.Text);
+                    Logger.InfoFormat(77816, "{0}", resultText.Text);
 
                     Refresh();
                     Engine.FreedomDone = true; // done;
@@ -232,7 +232,7 @@ namespace Alvotra.FirmwareManager.Pages
             }
             catch (Exception ex)
             {
-                Logger.Error(0x13008, ex);
+                Logger.Error(77832, ex);
                 MainParent.ErrorFlag = true;
                 AllowNext = true;
                 IsFinishPage = false;
