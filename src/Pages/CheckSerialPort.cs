@@ -6,11 +6,11 @@ namespace Alvotra.FirmwareManager.Pages
 {
     class CheckSerialPort : WizardPage
     {
-        private Label label, label2, label3, label4, label5, label13, label14, label15;
-        private ComboBox comboBox, comboBox2, comboBox3, comboBox4;
+        private Label label, baudRateLabel, delayLabel, pageDelayLabel, sendDataByLabel, delayUnitLabel, pageDelayUnitLabel, sendDataByUnitLabel;
+        private ComboBox baudRateComboBox, delayComboBox, pageDelayComboBox, sendDataByComboBox;
         private CheckBox checkBox;
         private Button reportButton;
-        private bool deviceFounded, overrideConnectionSettings;
+        private bool deviceFound, overrideConnectionSettings;
 
         public CheckSerialPort() : base(PageId.CheckSerialPort) {
             this.Text = "No connection";
@@ -24,12 +24,12 @@ namespace Alvotra.FirmwareManager.Pages
 
             Controls.Clear();
 
-            deviceFounded = !string.IsNullOrEmpty(ComPortTools.GetPortName());
-            this.Text = deviceFounded ? "No connection possible" : "No device found";
+            deviceFound = !string.IsNullOrEmpty(ComPortTools.GetPortName());
+            this.Text = deviceFound ? "No connection possible" : "No device found";
             int y = 0;
             label = new Label();
             label.Location = new System.Drawing.Point(10, y);
-            label.Text = (deviceFounded ? "Your dive computer or rebreather was successfully detected, however, there has been a problem when trying to connect to it. " +
+            label.Text = (deviceFound ? "Your dive computer or rebreather was successfully detected, however, there has been a problem when trying to connect to it. " +
                 "This can be caused by a malfunctioning USB cable, incompatible operating system or outdated hardware.\n\n" +
                 "Do not give up, you can still try couple more things. Select Override connection settings, try to change the parameters and then press Next to try again. " +
                 "If you don't want to try it yourself, please contact us at support@vendor.example and we will do our best to assist you in the process!" :
@@ -45,125 +45,125 @@ namespace Alvotra.FirmwareManager.Pages
             checkBox.Location = new System.Drawing.Point(10, y);
             checkBox.AutoSize = true;
             checkBox.Text = "Override connection settings";
-            checkBox.Visible = deviceFounded;
+            checkBox.Visible = deviceFound;
             checkBox.CheckedChanged += CheckBox_CheckedChanged;
             checkBox.Checked = overrideConnectionSettings;
             Controls.Add(checkBox);
             y += checkBox.Height + 10;
 
 
-            label2 = new Label();
-            label2.Location = new System.Drawing.Point(20, y);
-            label2.Width = 80;
-            label2.Text = "Baud rate";
-            label2.Visible = overrideConnectionSettings;
-            Controls.Add(label2);
+            baudRateLabel = new Label();
+            baudRateLabel.Location = new System.Drawing.Point(20, y);
+            baudRateLabel.Width = 80;
+            baudRateLabel.Text = "Baud rate";
+            baudRateLabel.Visible = overrideConnectionSettings;
+            Controls.Add(baudRateLabel);
 
-            comboBox = new ComboBox();
-            comboBox.Location = new System.Drawing.Point(120, y - 3);
-            comboBox.Width = 150;
-            comboBox.Items.Add("115200");
-            comboBox.Items.Add("38400");
-            comboBox.Items.Add("19200");
-            comboBox.Items.Add("9600");
-            comboBox.Items.Add("4800");
-            comboBox.Items.Add("2400");
-            comboBox.Items.Add("1200");
-            comboBox.SelectedItem = MainParent.Uploader.BaudRate.ToString();
-            comboBox.Visible = overrideConnectionSettings;
-            Controls.Add(comboBox);
-            y += label2.Height + 5;
+            baudRateComboBox = new ComboBox();
+            baudRateComboBox.Location = new System.Drawing.Point(120, y - 3);
+            baudRateComboBox.Width = 150;
+            baudRateComboBox.Items.Add("115200");
+            baudRateComboBox.Items.Add("38400");
+            baudRateComboBox.Items.Add("19200");
+            baudRateComboBox.Items.Add("9600");
+            baudRateComboBox.Items.Add("4800");
+            baudRateComboBox.Items.Add("2400");
+            baudRateComboBox.Items.Add("1200");
+            baudRateComboBox.SelectedItem = MainParent.Uploader.BaudRate.ToString();
+            baudRateComboBox.Visible = overrideConnectionSettings;
+            Controls.Add(baudRateComboBox);
+            y += baudRateLabel.Height + 5;
 
 
-            label3 = new Label();
-            label3.Location = new System.Drawing.Point(20, y);
-            label3.Width = 80;
-            label3.Text = "Delay";
-            label3.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(label3);
+            delayLabel = new Label();
+            delayLabel.Location = new System.Drawing.Point(20, y);
+            delayLabel.Width = 80;
+            delayLabel.Text = "Delay";
+            delayLabel.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(delayLabel);
 
-            comboBox2 = new ComboBox();
-            comboBox2.Location = new System.Drawing.Point(120, y - 3);
-            comboBox2.Width = 150;
-            comboBox2.Items.Add("0");
-            comboBox2.Items.Add("500");
-            comboBox2.Items.Add("1000");
-            comboBox2.Items.Add("1500");
-            comboBox2.Items.Add("2000");
-            comboBox2.Items.Add("2500");
-            comboBox2.Items.Add("3000");
-            comboBox2.Items.Add("3500");
-            comboBox2.Items.Add("4000");
-            comboBox2.SelectedItem = MainParent.Uploader.FdDelayValue.ToString();
-            comboBox2.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(comboBox2);
+            delayComboBox = new ComboBox();
+            delayComboBox.Location = new System.Drawing.Point(120, y - 3);
+            delayComboBox.Width = 150;
+            delayComboBox.Items.Add("0");
+            delayComboBox.Items.Add("500");
+            delayComboBox.Items.Add("1000");
+            delayComboBox.Items.Add("1500");
+            delayComboBox.Items.Add("2000");
+            delayComboBox.Items.Add("2500");
+            delayComboBox.Items.Add("3000");
+            delayComboBox.Items.Add("3500");
+            delayComboBox.Items.Add("4000");
+            delayComboBox.SelectedItem = MainParent.Uploader.FdDelayValue.ToString();
+            delayComboBox.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(delayComboBox);
 
-            label13 = new Label();
-            label13.Location = new System.Drawing.Point(280, y);
-            label13.Width = 90;
-            label13.Text = "microseconds";
-            label13.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(label13);
-            y += label13.Height + 5;
+            delayUnitLabel = new Label();
+            delayUnitLabel.Location = new System.Drawing.Point(280, y);
+            delayUnitLabel.Width = 90;
+            delayUnitLabel.Text = "microseconds";
+            delayUnitLabel.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(delayUnitLabel);
+            y += delayUnitLabel.Height + 5;
 
-            label4 = new Label();
-            label4.Location = new System.Drawing.Point(20, y);
-            label4.Width = 80;
-            label4.Text = "Page delay";
-            label4.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(label4);
+            pageDelayLabel = new Label();
+            pageDelayLabel.Location = new System.Drawing.Point(20, y);
+            pageDelayLabel.Width = 80;
+            pageDelayLabel.Text = "Page delay";
+            pageDelayLabel.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(pageDelayLabel);
 
-            comboBox3 = new ComboBox();
-            comboBox3.Location = new System.Drawing.Point(120, y - 3);
-            comboBox3.Width = 150;
-            comboBox3.Items.Add("0");
-            comboBox3.Items.Add("1000");
-            comboBox3.Items.Add("1500");
-            comboBox3.Items.Add("2000");
-            comboBox3.Items.Add("2500");
-            comboBox3.Items.Add("3000");
-            comboBox3.Items.Add("3500");
-            comboBox3.Items.Add("4000");
-            comboBox3.SelectedItem = MainParent.Uploader.FdDelayPageValue.ToString();
-            comboBox3.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(comboBox3);
+            pageDelayComboBox = new ComboBox();
+            pageDelayComboBox.Location = new System.Drawing.Point(120, y - 3);
+            pageDelayComboBox.Width = 150;
+            pageDelayComboBox.Items.Add("0");
+            pageDelayComboBox.Items.Add("1000");
+            pageDelayComboBox.Items.Add("1500");
+            pageDelayComboBox.Items.Add("2000");
+            pageDelayComboBox.Items.Add("2500");
+            pageDelayComboBox.Items.Add("3000");
+            pageDelayComboBox.Items.Add("3500");
+            pageDelayComboBox.Items.Add("4000");
+            pageDelayComboBox.SelectedItem = MainParent.Uploader.FdDelayPageValue.ToString();
+            pageDelayComboBox.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(pageDelayComboBox);
 
-            label14 = new Label();
-            label14.Location = new System.Drawing.Point(280, y);
-            label14.Width = 90;
-            label14.Text = "microseconds";
-            label14.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(label14);
-            y += label14.Height + 5;
+            pageDelayUnitLabel = new Label();
+            pageDelayUnitLabel.Location = new System.Drawing.Point(280, y);
+            pageDelayUnitLabel.Width = 90;
+            pageDelayUnitLabel.Text = "microseconds";
+            pageDelayUnitLabel.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(pageDelayUnitLabel);
+            y += pageDelayUnitLabel.Height + 5;
 
-            label5 = new Label();
-            label5.Width = 80;
-            label5.Location = new System.Drawing.Point(20, y);
-            label5.Text = "Send data by";
-            label5.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(label5);
+            sendDataByLabel = new Label();
+            sendDataByLabel.Width = 80;
+            sendDataByLabel.Location = new System.Drawing.Point(20, y);
+            sendDataByLabel.Text = "Send data by";
+            sendDataByLabel.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(sendDataByLabel);
 
-            comboBox4 = new ComboBox();
-            comboBox4.Location = new System.Drawing.Point(120, y - 3);
-            comboBox4.Width = 150;
-            comboBox4.Items.Add("1");
-            comboBox4.Items.Add("8");
-            comboBox4.Items.Add("16");
-            comboBox4.Items.Add("32");
-            comboBox4.Items.Add("64");
-            comboBox4.Items.Add("128");
-            comboBox4.SelectedItem = MainParent.Uploader.SendFreedomDataBy.ToString();
-            comboBox4.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(comboBox4);
+            sendDataByComboBox = new ComboBox();
+            sendDataByComboBox.Location = new System.Drawing.Point(120, y - 3);
+            sendDataByComboBox.Width = 150;
+            sendDataByComboBox.Items.Add("1");
+            sendDataByComboBox.Items.Add("8");
+            sendDataByComboBox.Items.Add("16");
+            sendDataByComboBox.Items.Add("32");
+            sendDataByComboBox.Items.Add("64");
+            sendDataByComboBox.Items.Add("128");
+            sendDataByComboBox.SelectedItem = MainParent.Uploader.SendFreedomDataBy.ToString();
+            sendDataByComboBox.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(sendDataByComboBox);
 
-            label15 = new Label();
-            label15.Location = new System.Drawing.Point(280, y);
-            label15.Width = 80;
-            label15.Text = "bytes";
-            label15.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-            Controls.Add(label15);
+            sendDataByUnitLabel = new Label();
+            sendDataByUnitLabel.Location = new System.Drawing.Point(280, y);
+            sendDataByUnitLabel.Width = 80;
+            sendDataByUnitLabel.Text = "bytes";
+            sendDataByUnitLabel.Visible = overrideConnectionSettings && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
+            Controls.Add(sendDataByUnitLabel);
 
-            if (deviceFounded)
+            if (deviceFound)
             {
                 reportButton = PageTools.CreateErrorReportButton(new System.Drawing.Point(420, 130));
                 Controls.Add(reportButton);
@@ -175,16 +175,16 @@ namespace Alvotra.FirmwareManager.Pages
         {
             if ((sender as CheckBox).Checked) 
             { 
-                label2.Visible = true;
-                label3.Visible = label4.Visible = label5.Visible = label13.Visible = label14.Visible = label15.Visible = comboBox2.Visible = comboBox3.Visible = comboBox4.Visible =
+                baudRateLabel.Visible = true;
+                delayLabel.Visible = pageDelayLabel.Visible = sendDataByLabel.Visible = delayUnitLabel.Visible = pageDelayUnitLabel.Visible = sendDataByUnitLabel.Visible = delayComboBox.Visible = pageDelayComboBox.Visible = sendDataByComboBox.Visible =
                     Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyCu && Engine.SelectedAction != Engine.Action.WriteFirmwareLibertyHs;
-                comboBox.Visible = true;
+                baudRateComboBox.Visible = true;
                 
                 overrideConnectionSettings = true;
             } 
             else
             {
-                label2.Visible = label3.Visible = label4.Visible = label5.Visible = label13.Visible = label14.Visible = label15.Visible = comboBox.Visible = comboBox2.Visible = comboBox3.Visible = comboBox4.Visible = false;
+                baudRateLabel.Visible = delayLabel.Visible = pageDelayLabel.Visible = sendDataByLabel.Visible = delayUnitLabel.Visible = pageDelayUnitLabel.Visible = sendDataByUnitLabel.Visible = baudRateComboBox.Visible = delayComboBox.Visible = pageDelayComboBox.Visible = sendDataByComboBox.Visible = false;
 
                 overrideConnectionSettings = false;
             }
@@ -196,25 +196,25 @@ namespace Alvotra.FirmwareManager.Pages
             AllowBack = false;
             AllowCancel = false;
 
-            if (comboBox.SelectedItem != null)
-                MainParent.Uploader.BaudRate = int.Parse(comboBox.SelectedItem.ToString());
+            if (baudRateComboBox.SelectedItem != null)
+                MainParent.Uploader.BaudRate = int.Parse(baudRateComboBox.SelectedItem.ToString());
             else
-                comboBox.SelectedItem = MainParent.Uploader.BaudRate.ToString();
+                baudRateComboBox.SelectedItem = MainParent.Uploader.BaudRate.ToString();
 
-            if (comboBox2.SelectedItem != null)
-                MainParent.Uploader.FdDelayValue = int.Parse(comboBox2.SelectedItem.ToString());
+            if (delayComboBox.SelectedItem != null)
+                MainParent.Uploader.FdDelayValue = int.Parse(delayComboBox.SelectedItem.ToString());
             else
-                comboBox2.SelectedItem = MainParent.Uploader.FdDelayValue.ToString();
+                delayComboBox.SelectedItem = MainParent.Uploader.FdDelayValue.ToString();
 
-            if (comboBox3.SelectedItem != null)
-                MainParent.Uploader.FdDelayPageValue = int.Parse(comboBox3.SelectedItem.ToString());
+            if (pageDelayComboBox.SelectedItem != null)
+                MainParent.Uploader.FdDelayPageValue = int.Parse(pageDelayComboBox.SelectedItem.ToString());
             else
-                comboBox3.SelectedItem = MainParent.Uploader.FdDelayPageValue.ToString();
+                pageDelayComboBox.SelectedItem = MainParent.Uploader.FdDelayPageValue.ToString();
 
-            if (comboBox4.SelectedItem != null)
-                MainParent.Uploader.SendFreedomDataBy = int.Parse(comboBox4.SelectedItem.ToString());
+            if (sendDataByComboBox.SelectedItem != null)
+                MainParent.Uploader.SendFreedomDataBy = int.Parse(sendDataByComboBox.SelectedItem.ToString());
             else
-                comboBox4.SelectedItem = MainParent.Uploader.SendFreedomDataBy.ToString();
+                sendDataByComboBox.SelectedItem = MainParent.Uploader.SendFreedomDataBy.ToString();
 
             if (!ComPortTools.SelectComPort(MainParent.Uploader, out DeviceType deviceType))
             {

@@ -1,18 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
-using Ionic.Zip;
 
 namespace Alvotra.FirmwareManager.Pages
 {
     class ChooseFirmwareVersion : WizardPage
     {
         ComboBox comboBox;
-        List<RadioButton> radioButtons = new List<RadioButton>(2);
         Button button;
-        RadioButton selectedrb;
+        RadioButton selectedRadioButton;
         string fileName;
         Label labelFilename;
         Label labelVersion;
@@ -21,33 +18,33 @@ namespace Alvotra.FirmwareManager.Pages
         Label labelReleased;
         Label labelSize;
         GroupBox groupBox;
-        Label labelFilename2;
-        Label labelVersion2;
-        Label labelVersionVer2;
-        Label labelBuild2;
-        Label labelReleased2;
-        Label labelSize2;
-        GroupBox groupBox2;
-        Label labelFilename3;
-        Label labelVersion3;
-        Label labelVersionVer3;
-        Label labelBuild3;
-        Label labelReleased3;
-        Label labelSize3;
-        GroupBox groupBox3;
-        Label labelFilename4;
-        Label labelVersion4;
-        Label labelVersionVer4;
-        Label labelBuild4;
-        Label labelReleased4;
-        Label labelSize4;
-        GroupBox groupBox4;
+        Label labelFilenameHs;
+        Label labelVersionHs;
+        Label labelVersionVerHs;
+        Label labelBuildHs;
+        Label labelReleasedHs;
+        Label labelSizeHs;
+        GroupBox groupBoxHs;
+        Label labelFilenameHst;
+        Label labelVersionHst;
+        Label labelVersionVerHst;
+        Label labelBuildHst;
+        Label labelReleasedHst;
+        Label labelSizeHst;
+        GroupBox groupBoxHst;
+        Label labelFilenameCu15;
+        Label labelVersionCu15;
+        Label labelVersionVerCu15;
+        Label labelBuildCu15;
+        Label labelReleasedCu15;
+        Label labelSizeCu15;
+        GroupBox groupBoxCu15;
         Button releaseNotesButton;
-        FirmwareHeaderInfo header1;
-        FirmwareHeaderInfo header3;
-        FirmwareHeaderInfo header4;
-        FirmwareHeaderInfo header2;
-        FirmwareHeaderInfo bootloader1, bootloader2, bootloader3, bootloader4;
+        FirmwareHeaderInfo header;
+        FirmwareHeaderInfo headerHs;
+        FirmwareHeaderInfo headerHst;
+        FirmwareHeaderInfo headerCu15;
+        FirmwareHeaderInfo bootloader, bootloaderCu15, bootloaderHs, bootloaderHst;
 
         public ChooseFirmwareVersion()
             : base(PageId.ChooseFirmwareVersion)
@@ -81,47 +78,47 @@ namespace Alvotra.FirmwareManager.Pages
             
             labelSize = new Label();
 
-            groupBox2 = new GroupBox();
+            groupBoxHs = new GroupBox();
 
-            labelFilename2 = new Label();
+            labelFilenameHs = new Label();
 
-            labelVersion2 = new Label();
+            labelVersionHs = new Label();
 
-            labelVersionVer2 = new Label();
+            labelVersionVerHs = new Label();
 
-            labelBuild2 = new Label();
+            labelBuildHs = new Label();
 
-            labelReleased2 = new Label();
+            labelReleasedHs = new Label();
 
-            labelSize2 = new Label();
+            labelSizeHs = new Label();
 
-            groupBox3 = new GroupBox();
+            groupBoxHst = new GroupBox();
 
-            labelFilename3 = new Label();
+            labelFilenameHst = new Label();
 
-            labelVersion3 = new Label();
+            labelVersionHst = new Label();
 
-            labelVersionVer3 = new Label();
+            labelVersionVerHst = new Label();
 
-            labelBuild3 = new Label();
+            labelBuildHst = new Label();
 
-            labelReleased3 = new Label();
+            labelReleasedHst = new Label();
 
-            labelSize3 = new Label();
+            labelSizeHst = new Label();
 
-            groupBox4 = new GroupBox();
+            groupBoxCu15 = new GroupBox();
 
-            labelFilename4 = new Label();
+            labelFilenameCu15 = new Label();
 
-            labelVersion4 = new Label();
+            labelVersionCu15 = new Label();
 
-            labelVersionVer4 = new Label();
+            labelVersionVerCu15 = new Label();
 
-            labelBuild4 = new Label();
+            labelBuildCu15 = new Label();
 
-            labelReleased4 = new Label();
+            labelReleasedCu15 = new Label();
 
-            labelSize4 = new Label();
+            labelSizeCu15 = new Label();
 
             releaseNotesButton = new Button();
             
@@ -144,19 +141,19 @@ namespace Alvotra.FirmwareManager.Pages
             // This hidden label takes tab index 0, so the radio buttons start from 1.
             Label tabstop = new Label() { TabIndex = tab++, Visible = false};
             this.Controls.Add(tabstop);
-            Firmware f = Engine.SelectedProduct.LatestFirmware(Properties.Settings.Default.fwManagerMode);
+            Firmware latest = Engine.SelectedProduct.LatestFirmware(Properties.Settings.Default.fwManagerMode);
             RadioButton rb = new RadioButton();
             rb.Tag = Engine.FwVersion.Latest;
             // The date uses a fixed dd.MM.yyyy format. The combo entries use the culture's short
             // date instead.
-            rb.Text = String.Format("The latest (internet download, version {0}, {1}{2})", f.Version, f.Released.ToString("dd.MM.yyyy"), f.Mode == FirmwareMode.Test ? ", TEST" : "");
+            rb.Text = String.Format("The latest (internet download, version {0}, {1}{2})", latest.Version, latest.Released.ToString("dd.MM.yyyy"), latest.Mode == FirmwareMode.Test ? ", TEST" : "");
             rb.Location = new Point(0, y);
             rb.Width = 400;
             rb.AutoCheck = true;
             rb.CheckedChanged += new EventHandler(RadioButton_CheckedChanged);
             // The CheckedChanged handler is attached before Checked is set, so the button that
-            // starts checked runs the handler and becomes selectedrb. OnPageCommit reads
-            // selectedrb without a null check, so this order must stay.
+            // starts checked runs the handler and becomes selectedRadioButton. OnPageCommit reads
+            // selectedRadioButton without a null check, so this order must stay.
             rb.Checked = Engine.FirmwareVersion == Engine.FwVersion.Latest;
             // "Latest" can be picked only while online, because it is a download.
             rb.Enabled = Engine.IsInternet;
@@ -175,7 +172,7 @@ namespace Alvotra.FirmwareManager.Pages
             rb.AutoCheck = true;
             rb.CheckedChanged += new EventHandler(RadioButton_CheckedChanged);
             // Same ordering as the first button: the handler is attached first, so a saved choice
-            // of Previous also sets selectedrb and shows the combo.
+            // of Previous also sets selectedRadioButton and shows the combo.
             rb.Checked = Engine.FirmwareVersion == Engine.FwVersion.Previous;
             rb.Enabled = true;
             rb.TabIndex = tab++;
@@ -190,7 +187,7 @@ namespace Alvotra.FirmwareManager.Pages
             rb.AutoCheck = true;
             rb.CheckedChanged += new EventHandler(RadioButton_CheckedChanged);
             // Same ordering as the first button: the handler is attached first, so a saved choice
-            // of FromFile also sets selectedrb and runs ShowFwInfo for any file still held in
+            // of FromFile also sets selectedRadioButton and runs ShowFwInfo for any file still held in
             // Engine.
             rb.Checked = Engine.FirmwareVersion == Engine.FwVersion.FromFile;
             rb.TabIndex = tab++;
@@ -203,13 +200,13 @@ namespace Alvotra.FirmwareManager.Pages
 
             // Offline, only releases stored locally are listed. Test builds are listed only when
             // the manager mode setting is "test".
-            foreach (var i in Engine.SelectedProduct.Firmware)
-                if ((Engine.IsInternet || Engine.IsFirmwareOnLocal(i))
-                    && ((i.Mode == FirmwareMode.Test && Properties.Settings.Default.fwManagerMode == "test") || (i.Mode != FirmwareMode.Test)))
+            foreach (var firmware in Engine.SelectedProduct.Firmware)
+                if ((Engine.IsInternet || Engine.IsFirmwareOnLocal(firmware))
+                    && ((firmware.Mode == FirmwareMode.Test && Properties.Settings.Default.fwManagerMode == "test") || (firmware.Mode != FirmwareMode.Test)))
                 {
-                    string val = String.Format("{0} ({1})", i.Version, i.Released.ToShortDateString());
-                    if (i.Mode == FirmwareMode.Test) val += " TEST";
-                    comboBox.Items.Add(val);
+                    string text = String.Format("{0} ({1})", firmware.Version, firmware.Released.ToShortDateString());
+                    if (firmware.Mode == FirmwareMode.Test) text += " TEST";
+                    comboBox.Items.Add(text);
                 }
 
             if (comboBox.Items.Count > 0)
@@ -275,102 +272,102 @@ namespace Alvotra.FirmwareManager.Pages
 
                 #region Drugi na način prikaza
                 y = 150;
-                groupBox2.Location = new Point(140, y);
-                groupBox2.Width = 180;
-                groupBox2.Height = 124;
-                groupBox2.Controls.Clear();
-                groupBox2.Visible = false;
+                groupBoxHs.Location = new Point(140, y);
+                groupBoxHs.Width = 180;
+                groupBoxHs.Height = 124;
+                groupBoxHs.Controls.Clear();
+                groupBoxHs.Visible = false;
                 yy = 20;
-                labelFilename2.Location = new Point(20, yy);
-                labelFilename2.Width = 150;
-                groupBox2.Controls.Add(labelFilename2);
+                labelFilenameHs.Location = new Point(20, yy);
+                labelFilenameHs.Width = 150;
+                groupBoxHs.Controls.Add(labelFilenameHs);
                 yy += ySpacing;
-                labelVersion2.Location = new Point(20, yy);
-                labelVersion2.Width = 105;
-                groupBox2.Controls.Add(labelVersion2);
-                labelVersionVer2 = new Label();
-                labelVersionVer2.Location = new Point(122, yy);
-                labelVersionVer2.Width = 50;
-                groupBox2.Controls.Add(labelVersionVer2);
+                labelVersionHs.Location = new Point(20, yy);
+                labelVersionHs.Width = 105;
+                groupBoxHs.Controls.Add(labelVersionHs);
+                labelVersionVerHs = new Label();
+                labelVersionVerHs.Location = new Point(122, yy);
+                labelVersionVerHs.Width = 50;
+                groupBoxHs.Controls.Add(labelVersionVerHs);
                 yy += ySpacing;
-                labelBuild2.Location = new Point(20, yy);
-                labelBuild2.Width = 150;
-                groupBox2.Controls.Add(labelBuild2);
+                labelBuildHs.Location = new Point(20, yy);
+                labelBuildHs.Width = 150;
+                groupBoxHs.Controls.Add(labelBuildHs);
                 yy += ySpacing;
-                labelReleased2.Location = new Point(20, yy);
-                labelReleased2.Width = 150;
-                groupBox2.Controls.Add(labelReleased2);
+                labelReleasedHs.Location = new Point(20, yy);
+                labelReleasedHs.Width = 150;
+                groupBoxHs.Controls.Add(labelReleasedHs);
                 yy += ySpacing;
-                labelSize2.Location = new Point(20, yy);
-                labelSize2.Width = 150;
-                groupBox2.Controls.Add(labelSize2);
+                labelSizeHs.Location = new Point(20, yy);
+                labelSizeHs.Width = 150;
+                groupBoxHs.Controls.Add(labelSizeHs);
                 yy += ySpacing;
-                this.Controls.Add(groupBox2);
+                this.Controls.Add(groupBoxHs);
 
-                groupBox3.Location = new Point(340, y);
-                groupBox3.Width = 180;
-                groupBox3.Height = 124;
-                groupBox3.Controls.Clear();
-                groupBox3.Visible = false;
+                groupBoxHst.Location = new Point(340, y);
+                groupBoxHst.Width = 180;
+                groupBoxHst.Height = 124;
+                groupBoxHst.Controls.Clear();
+                groupBoxHst.Visible = false;
                 yy = 20;
-                labelFilename3.Location = new Point(20, yy);
-                labelFilename3.Width = 150;
-                groupBox3.Controls.Add(labelFilename3);
+                labelFilenameHst.Location = new Point(20, yy);
+                labelFilenameHst.Width = 150;
+                groupBoxHst.Controls.Add(labelFilenameHst);
                 yy += ySpacing;
-                labelVersion3.Location = new Point(20, yy);
-                labelVersion3.Width = 105;
-                groupBox3.Controls.Add(labelVersion3);
-                labelVersionVer3 = new Label();
-                labelVersionVer3.Location = new Point(122, yy);
-                labelVersionVer3.Width = 50;
-                groupBox3.Controls.Add(labelVersionVer3);
+                labelVersionHst.Location = new Point(20, yy);
+                labelVersionHst.Width = 105;
+                groupBoxHst.Controls.Add(labelVersionHst);
+                labelVersionVerHst = new Label();
+                labelVersionVerHst.Location = new Point(122, yy);
+                labelVersionVerHst.Width = 50;
+                groupBoxHst.Controls.Add(labelVersionVerHst);
                 yy += ySpacing;
-                labelBuild3.Location = new Point(20, yy);
-                labelBuild3.Width = 150;
-                groupBox3.Controls.Add(labelBuild3);
+                labelBuildHst.Location = new Point(20, yy);
+                labelBuildHst.Width = 150;
+                groupBoxHst.Controls.Add(labelBuildHst);
                 yy += ySpacing;
-                labelReleased3.Location = new Point(20, yy);
-                labelReleased3.Width = 150;
-                groupBox3.Controls.Add(labelReleased3);
+                labelReleasedHst.Location = new Point(20, yy);
+                labelReleasedHst.Width = 150;
+                groupBoxHst.Controls.Add(labelReleasedHst);
                 yy += ySpacing;
-                labelSize3.Location = new Point(20, yy);
-                labelSize3.Width = 150;
-                groupBox3.Controls.Add(labelSize3);
+                labelSizeHst.Location = new Point(20, yy);
+                labelSizeHst.Width = 150;
+                groupBoxHst.Controls.Add(labelSizeHst);
                 yy += ySpacing;
-                this.Controls.Add(groupBox3);
+                this.Controls.Add(groupBoxHst);
 
                 y = 25;
-                groupBox4.Location = new Point(340, y);
-                groupBox4.Width = 180;
-                groupBox4.Height = 124;
-                groupBox4.Controls.Clear();
-                groupBox4.Visible = false;
+                groupBoxCu15.Location = new Point(340, y);
+                groupBoxCu15.Width = 180;
+                groupBoxCu15.Height = 124;
+                groupBoxCu15.Controls.Clear();
+                groupBoxCu15.Visible = false;
                 yy = 20;
-                labelFilename4.Location = new Point(20, yy);
-                labelFilename4.Width = 150;
-                groupBox4.Controls.Add(labelFilename4);
+                labelFilenameCu15.Location = new Point(20, yy);
+                labelFilenameCu15.Width = 150;
+                groupBoxCu15.Controls.Add(labelFilenameCu15);
                 yy += ySpacing;
-                labelVersion4.Location = new Point(20, yy);
-                labelVersion4.Width = 105;
-                groupBox4.Controls.Add(labelVersion4);
-                labelVersionVer4 = new Label();
-                labelVersionVer4.Location = new Point(122, yy);
-                labelVersionVer4.Width = 50;
-                groupBox4.Controls.Add(labelVersionVer4);
+                labelVersionCu15.Location = new Point(20, yy);
+                labelVersionCu15.Width = 105;
+                groupBoxCu15.Controls.Add(labelVersionCu15);
+                labelVersionVerCu15 = new Label();
+                labelVersionVerCu15.Location = new Point(122, yy);
+                labelVersionVerCu15.Width = 50;
+                groupBoxCu15.Controls.Add(labelVersionVerCu15);
                 yy += ySpacing;
-                labelBuild4.Location = new Point(20, yy);
-                labelBuild4.Width = 150;
-                groupBox4.Controls.Add(labelBuild4);
+                labelBuildCu15.Location = new Point(20, yy);
+                labelBuildCu15.Width = 150;
+                groupBoxCu15.Controls.Add(labelBuildCu15);
                 yy += ySpacing;
-                labelReleased4.Location = new Point(20, yy);
-                labelReleased4.Width = 150;
-                groupBox4.Controls.Add(labelReleased4);
+                labelReleasedCu15.Location = new Point(20, yy);
+                labelReleasedCu15.Width = 150;
+                groupBoxCu15.Controls.Add(labelReleasedCu15);
                 yy += ySpacing;
-                labelSize4.Location = new Point(20, yy);
-                labelSize4.Width = 150;
-                groupBox4.Controls.Add(labelSize4);
+                labelSizeCu15.Location = new Point(20, yy);
+                labelSizeCu15.Width = 150;
+                groupBoxCu15.Controls.Add(labelSizeCu15);
                 yy += ySpacing;
-                this.Controls.Add(groupBox4);
+                this.Controls.Add(groupBoxCu15);
                 #endregion
             }
             #endregion
@@ -402,20 +399,20 @@ namespace Alvotra.FirmwareManager.Pages
                 // the same.
                 if (ofd.FileName.ToLower().EndsWith(".zip"))
                 {
-                    var fwuzstate = ZipTools.UnZipFile(ofd.FileName);
+                    var unzipState = ZipTools.UnZipFile(ofd.FileName);
                     // Two failures are reported separately: a corrupt or wrong archive, and a
                     // wrong password. Any other state falls through and shows the decoded info.
-                    if (fwuzstate == ZipTools.UnzipState.Error)
+                    if (unzipState == ZipTools.UnzipState.Error)
                     {
                         // The file names are already cleared at this point, so this call only
                         // hides the info boxes and the release notes button before the error is
                         // shown.
                         ShowFwInfo();
-                        FileInfo finfo = new FileInfo(ofd.FileName);
-                        if (MessageBox.Show(String.Format("Could not find {0} or the file is corrupted or the file is intended for another device", finfo.Name), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
+                        FileInfo fileInfo = new FileInfo(ofd.FileName);
+                        if (MessageBox.Show(String.Format("Could not find {0} or the file is corrupted or the file is intended for another device", fileInfo.Name), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
                             return;
                     }
-                    else if (fwuzstate == ZipTools.UnzipState.BadPassword)
+                    else if (unzipState == ZipTools.UnzipState.BadPassword)
                     {
                         MessageBox.Show("Bad password", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
@@ -433,13 +430,13 @@ namespace Alvotra.FirmwareManager.Pages
                         {
                             Engine.SelectedFilename = null;
                             ShowFwInfo();
-                            if (MessageBox.Show(String.Format("Both firmwares are necessary, CU and HS."), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
+                            if (MessageBox.Show("Both firmwares are necessary, CU and HS.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
                                 return;
                         }
                         if (string.IsNullOrEmpty(Engine.SelectedFilename) && string.IsNullOrEmpty(Engine.SelectedCu15Filename))
                         {
                             ShowFwInfo();
-                            if (MessageBox.Show(String.Format("CU firmware is necessary."), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
+                            if (MessageBox.Show("CU firmware is necessary.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
                                 return;
                         }
                     }
@@ -466,9 +463,9 @@ namespace Alvotra.FirmwareManager.Pages
             // Everything is hidden first. Each box is then shown again only if its header decodes,
             // so nothing stale stays on screen after a failed or partial pick.
             groupBox.Visible = false;
-            groupBox2.Visible = false;
-            groupBox3.Visible = false;
-            groupBox4.Visible = false;
+            groupBoxHs.Visible = false;
+            groupBoxHst.Visible = false;
+            groupBoxCu15.Visible = false;
             releaseNotesButton.Visible = false;
             // With no control unit image of either kind there is nothing to show, and the release
             // notes button stays hidden.
@@ -482,94 +479,92 @@ namespace Alvotra.FirmwareManager.Pages
                 if (string.IsNullOrEmpty(Engine.SelectedHsFilename) && string.IsNullOrEmpty(Engine.SelectedHstFilename))
                     return;
 
-                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedFilename, out header1))
+                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedFilename, out header))
                 {
                     groupBox.Text = "CCR Liberty Control unit";
                     labelFilename.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedFilename) ? new FileInfo(Engine.SelectedFilename).Name : "File:");
-                    labelVersion.Text = String.Format("Firmware version:");
-                    labelVersionVer.Text = String.Format("{0}.{1}", header1.Major, header1.Minor);
+                    labelVersion.Text = "Firmware version:";
+                    labelVersionVer.Text = String.Format("{0}.{1}", header.Major, header.Minor);
                     labelVersionVer.Visible = true;
-                    labelBuild.Text = String.Format("Build: {0}", header1.Build);
-                    labelReleased.Text = String.Format("Released: {0}", Utils.GetFwDateTime(header1.Released));
+                    labelBuild.Text = String.Format("Build: {0}", header.Build);
+                    labelReleased.Text = String.Format("Released: {0}", Utils.GetFwDateTime(header.Released));
                     // N0 adds digit grouping in the current culture, so 123456 prints as "123,456
                     // B" in English settings.
-                    labelSize.Text = String.Format("Size: {0:N0} B", header1.Size);
+                    labelSize.Text = String.Format("Size: {0:N0} B", header.Size);
                     groupBox.Visible = true;
                 }
 
-                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedCu15Filename, out header2))
+                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedCu15Filename, out headerCu15))
                 {
-                    groupBox4.Text = "CCR Liberty Control unit 1.5";
-                    labelFilename4.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedCu15Filename) ? new FileInfo(Engine.SelectedCu15Filename).Name : "File:");
-                    labelVersion4.Text = String.Format("Firmware version:");
-                    labelVersionVer4.Text = String.Format("{0}.{1}", header2.Major, header2.Minor);
-                    labelVersionVer4.Visible = true;
-                    labelBuild4.Text = String.Format("Build: {0}", header2.Build);
-                    labelReleased4.Text = String.Format("Released: {0}", Utils.GetFwDateTime(header2.Released));
-                    labelSize4.Text = String.Format("Size: {0:N0} B", header2.Size);
-                    groupBox4.Visible = true;
+                    groupBoxCu15.Text = "CCR Liberty Control unit 1.5";
+                    labelFilenameCu15.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedCu15Filename) ? new FileInfo(Engine.SelectedCu15Filename).Name : "File:");
+                    labelVersionCu15.Text = "Firmware version:";
+                    labelVersionVerCu15.Text = String.Format("{0}.{1}", headerCu15.Major, headerCu15.Minor);
+                    labelVersionVerCu15.Visible = true;
+                    labelBuildCu15.Text = String.Format("Build: {0}", headerCu15.Build);
+                    labelReleasedCu15.Text = String.Format("Released: {0}", Utils.GetFwDateTime(headerCu15.Released));
+                    labelSizeCu15.Text = String.Format("Size: {0:N0} B", headerCu15.Size);
+                    groupBoxCu15.Visible = true;
                     // When the CU box is not shown, the CU 1.5 box is moved into the left column
                     // so the top row has no gap; else it goes back to the right column. Only X
                     // changes; Y stays at the top row.
                     if (!groupBox.Visible)
-                        groupBox4.Location = new Point(140, groupBox4.Location.Y);
+                        groupBoxCu15.Location = new Point(140, groupBoxCu15.Location.Y);
                     else
-                        groupBox4.Location = new Point(340, groupBox4.Location.Y);
+                        groupBoxCu15.Location = new Point(340, groupBoxCu15.Location.Y);
                 }
 
 
-                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedHsFilename, out header3))
+                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedHsFilename, out headerHs))
                 {
-                    groupBox2.Text = "CCR Liberty Handset OLED";
-                    labelFilename2.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedHsFilename) ? new FileInfo(Engine.SelectedHsFilename).Name : "File:");
-                    labelVersion2.Text = String.Format("Firmware version:");
-                    labelVersionVer2.Text = String.Format("{0}.{1}", header3.Major, header3.Minor);
-                    labelVersionVer2.Visible = true;
-                    labelBuild2.Text = String.Format("Build: {0}", header3.Build);
-                    labelReleased2.Text = String.Format("Released: {0}", Utils.GetFwDateTime(header3.Released));
-                    labelSize2.Text = String.Format("Size: {0} B", header3.Size.ToString("N0"));
-                    groupBox2.Visible = true;
+                    groupBoxHs.Text = "CCR Liberty Handset OLED";
+                    labelFilenameHs.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedHsFilename) ? new FileInfo(Engine.SelectedHsFilename).Name : "File:");
+                    labelVersionHs.Text = "Firmware version:";
+                    labelVersionVerHs.Text = String.Format("{0}.{1}", headerHs.Major, headerHs.Minor);
+                    labelVersionVerHs.Visible = true;
+                    labelBuildHs.Text = String.Format("Build: {0}", headerHs.Build);
+                    labelReleasedHs.Text = String.Format("Released: {0}", Utils.GetFwDateTime(headerHs.Released));
+                    labelSizeHs.Text = String.Format("Size: {0} B", headerHs.Size.ToString("N0"));
+                    groupBoxHs.Visible = true;
                 }
 
-                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedHstFilename, out header4))
+                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedHstFilename, out headerHst))
                 {
-                    groupBox3.Text = "CCR Liberty Handset TFT";
-                    labelFilename3.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedHstFilename) ? new FileInfo(Engine.SelectedHstFilename).Name : "File:");
-                    labelVersion3.Text = String.Format("Firmware version:");
-                    labelVersionVer3.Text = String.Format("{0}.{1}", header4.Major, header4.Minor);
-                    labelVersionVer3.Visible = true;
-                    labelBuild3.Text = String.Format("Build: {0}", header4.Build);
-                    labelReleased3.Text = String.Format("Released: {0}", Utils.GetFwDateTime(header4.Released));
-                    labelSize3.Text = String.Format("Size: {0} B", header4.Size.ToString("N0"));
-                    groupBox3.Visible = true;
+                    groupBoxHst.Text = "CCR Liberty Handset TFT";
+                    labelFilenameHst.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedHstFilename) ? new FileInfo(Engine.SelectedHstFilename).Name : "File:");
+                    labelVersionHst.Text = "Firmware version:";
+                    labelVersionVerHst.Text = String.Format("{0}.{1}", headerHst.Major, headerHst.Minor);
+                    labelVersionVerHst.Visible = true;
+                    labelBuildHst.Text = String.Format("Build: {0}", headerHst.Build);
+                    labelReleasedHst.Text = String.Format("Released: {0}", Utils.GetFwDateTime(headerHst.Released));
+                    labelSizeHst.Text = String.Format("Size: {0} B", headerHst.Size.ToString("N0"));
+                    groupBoxHst.Visible = true;
                 }
 
                 // The bootloader headers are decoded here only so that OnPageCommit can read their
                 // Major and Minor into the minimum bootloader versions. Nothing is shown for them
                 // on screen.
-                MainParent.Uploader.DecodeFirmware(Engine.BootloaderFilename, out bootloader1);
-                MainParent.Uploader.DecodeFirmware(Engine.BootloaderCu15Filename, out bootloader2);
-                MainParent.Uploader.DecodeFirmware(Engine.BootloaderHsFilename, out bootloader3);
-                if (MainParent.Uploader.DecodeFirmware(Engine.BootloaderHstFilename, out bootloader4))
-                {
-                }
+                MainParent.Uploader.DecodeFirmware(Engine.BootloaderFilename, out bootloader);
+                MainParent.Uploader.DecodeFirmware(Engine.BootloaderCu15Filename, out bootloaderCu15);
+                MainParent.Uploader.DecodeFirmware(Engine.BootloaderHsFilename, out bootloaderHs);
+                MainParent.Uploader.DecodeFirmware(Engine.BootloaderHstFilename, out bootloaderHst);
             }
             else if (Engine.SelectedProduct.ProductType == ProductType.FD || Engine.SelectedProduct.ProductType == ProductType.FD3)
             {
-                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedFilename, out header1))
+                if (MainParent.Uploader.DecodeFirmware(Engine.SelectedFilename, out header))
                 {
-                    groupBox.Text = string.Format("{0}", Engine.SelectedProduct.Name);
+                    groupBox.Text = Engine.SelectedProduct.Name;
                     labelFilename.Text = String.Format("File: {0}", !string.IsNullOrEmpty(Engine.SelectedFilename) ? new FileInfo(Engine.SelectedFilename).Name : "File:");
-                    labelVersion.Text = String.Format("Firmware version:");
-                    labelVersionVer.Text = String.Format("{0}.{1}", header1.Major, header1.Minor);
+                    labelVersion.Text = "Firmware version:";
+                    labelVersionVer.Text = String.Format("{0}.{1}", header.Major, header.Minor);
                     labelVersionVer.Visible = true;
-                    labelBuild.Text = String.Format("Build: {0}", header1.Build);
-                    labelReleased.Text = String.Format("Released: {0}", Utils.GetFwDateTime(header1.Released));
-                    labelSize.Text = String.Format("Size: {0} B", header1.Size.ToString("N0"));
+                    labelBuild.Text = String.Format("Build: {0}", header.Build);
+                    labelReleased.Text = String.Format("Released: {0}", Utils.GetFwDateTime(header.Released));
+                    labelSize.Text = String.Format("Size: {0} B", header.Size.ToString("N0"));
                     groupBox.Visible = true;
                 }
 
-                MainParent.Uploader.DecodeFirmware(Engine.BootloaderFilename, out bootloader1);
+                MainParent.Uploader.DecodeFirmware(Engine.BootloaderFilename, out bootloader);
             }
 
             // This is reached only after a control unit image is present. The button appears only
@@ -608,7 +603,7 @@ namespace Alvotra.FirmwareManager.Pages
 
         /// <summary>
         /// This handler fires both for the button that becomes checked and for the one that becomes
-        /// unchecked. selectedrb is updated only for the checked one.
+        /// unchecked. selectedRadioButton is updated only for the checked one.
         /// </summary>
         void RadioButton_CheckedChanged(object sender, EventArgs e)
         {
@@ -618,9 +613,9 @@ namespace Alvotra.FirmwareManager.Pages
                 comboBox.Visible = true;
                 button.Visible = false;
                 groupBox.Visible = false;
-                groupBox2.Visible = false;
-                groupBox3.Visible = false;
-                groupBox4.Visible = false;
+                groupBoxHs.Visible = false;
+                groupBoxHst.Visible = false;
+                groupBoxCu15.Visible = false;
                 releaseNotesButton.Visible = false;
             }
             else if ((Engine.FwVersion)rb.Tag == Engine.FwVersion.FromFile)
@@ -636,13 +631,13 @@ namespace Alvotra.FirmwareManager.Pages
                 comboBox.Visible = false;
                 button.Visible = false;
                 groupBox.Visible = false;
-                groupBox2.Visible = false;
-                groupBox3.Visible = false;
-                groupBox4.Visible = false;
+                groupBoxHs.Visible = false;
+                groupBoxHst.Visible = false;
+                groupBoxCu15.Visible = false;
                 releaseNotesButton.Visible = false;
             }
             if (rb.Checked)
-                selectedrb = rb;
+                selectedRadioButton = rb;
         }
 
         void releaseNotes_button_Click(object sender, EventArgs e)
@@ -656,22 +651,22 @@ namespace Alvotra.FirmwareManager.Pages
         protected override bool OnPageCommit()
         {
             #region Zapisuje Engina u odnosu na izbor
-            if ((Engine.FwVersion)selectedrb.Tag == Engine.FwVersion.Previous)
+            if ((Engine.FwVersion)selectedRadioButton.Tag == Engine.FwVersion.Previous)
             {
-                string str = comboBox.Text;
-                if (string.IsNullOrEmpty(str))
+                string text = comboBox.Text;
+                if (string.IsNullOrEmpty(text))
                     return false;
                 // The version is everything before the first space in the combo text, so this
                 // depends on the "{0} ({1})" format built when the list is filled. For "2.3
                 // (01.02.2020) TEST" it yields "2.3". A version string containing a space would be
                 // cut short.
-                string ver = str.Substring(0, str.IndexOf(' '));
+                string version = text.Substring(0, text.IndexOf(' '));
 
                 Engine.FirmwareVersion = Engine.FwVersion.Previous;
-                Engine.SelectFirmware(ver);
+                Engine.SelectFirmware(version);
                 return true;
             }
-            else if ((Engine.FwVersion)selectedrb.Tag == Engine.FwVersion.FromFile)
+            else if ((Engine.FwVersion)selectedRadioButton.Tag == Engine.FwVersion.FromFile)
             {
                 // This blocks moving on until a file pick has passed the checks in button_Click.
                 if (string.IsNullOrEmpty(fileName))
@@ -689,36 +684,36 @@ namespace Alvotra.FirmwareManager.Pages
                     // none yet. The control unit header is preferred over the CU 1.5 header. A
                     // handset header decoded below then overwrites Version, so the handset version
                     // wins whenever one was decoded.
-                    if (header1 != null && bootloader1 != null)
+                    if (header != null && bootloader != null)
                     {
                         Engine.SelectedFirmware.MinBootloaderVersion
                             = Engine.SelectedFirmware.MinBootloaderVersionCu
-                            = new Core.Communication.BprotVersion(bootloader1.Major, bootloader1.Minor);
+                            = new Core.Communication.BprotVersion(bootloader.Major, bootloader.Minor);
                         Engine.SelectedFirmware.Version = new Core.Communication.BprotVersion(
-                            header1.Major, header1.Minor, (ushort)header1.Build);
+                            header.Major, header.Minor, header.Build);
                     }
-                    else if (header2 != null && bootloader2 != null)
+                    else if (headerCu15 != null && bootloaderCu15 != null)
                     {
                         Engine.SelectedFirmware.MinBootloaderVersionCu15
-                            = new Core.Communication.BprotVersion(bootloader2.Major, bootloader2.Minor);
+                            = new Core.Communication.BprotVersion(bootloaderCu15.Major, bootloaderCu15.Minor);
                         Engine.SelectedFirmware.Version = new Core.Communication.BprotVersion(
-                            header2.Major, header2.Minor, (ushort)header2.Build);
+                            headerCu15.Major, headerCu15.Minor, headerCu15.Build);
                     }
 
                     // This block runs after the control unit branch, so its Version assignment
                     // replaces the one set above. The bootloader minimums for each unit are kept
                     // separately.
-                    if (header3 != null && bootloader3 != null)
+                    if (headerHs != null && bootloaderHs != null)
                     {
-                        Engine.SelectedFirmware.MinBootloaderVersionHs = new Core.Communication.BprotVersion(bootloader3.Major, bootloader3.Minor);
+                        Engine.SelectedFirmware.MinBootloaderVersionHs = new Core.Communication.BprotVersion(bootloaderHs.Major, bootloaderHs.Minor);
                         Engine.SelectedFirmware.Version = new Core.Communication.BprotVersion(
-                            header3.Major, header3.Minor, (ushort)header3.Build);
+                            headerHs.Major, headerHs.Minor, headerHs.Build);
                     }
-                    else if (header4 != null && bootloader4 != null)
+                    else if (headerHst != null && bootloaderHst != null)
                     {
-                        Engine.SelectedFirmware.MinBootloaderVersionHst = new Core.Communication.BprotVersion(bootloader4.Major, bootloader4.Minor);
+                        Engine.SelectedFirmware.MinBootloaderVersionHst = new Core.Communication.BprotVersion(bootloaderHst.Major, bootloaderHst.Minor);
                         Engine.SelectedFirmware.Version = new Core.Communication.BprotVersion(
-                            header4.Major, header4.Minor, (ushort)header4.Build);
+                            headerHst.Major, headerHst.Minor, headerHst.Build);
                     }
                 }
                 return true;
