@@ -56,13 +56,11 @@ namespace Alvotra.FirmwareManager
                             break;
                         case PageId.UploadFile:
                         case PageId.UploadBootloader:
-                            DeviceType deviceType;
                             // Probes the port again after the failure. Only a reachable device
                             // that is on the Freedom firmware action goes straight back to the
                             // version page. Every other case, including a lost connection, asks
                             // for the device to be reconnected.
-                            var sComPortSelected = ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType);
-                            if (sComPortSelected && Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom)
+                            if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _) && Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom)
                             {
                                 currentPage.NextPage = pages[PageId.ShowFwVersion];
                             }
@@ -114,8 +112,6 @@ namespace Alvotra.FirmwareManager
                     return;
                 }
 
-                DeviceType deviceType_;
-                bool selectedComPort;
                 switch (currentPageId)
                 {
                     case PageId.CheckInternet:
@@ -181,7 +177,7 @@ namespace Alvotra.FirmwareManager
                                 if (state == ZipTools.UnzipState.Error)
                                 {
                                     var fileInfo = new System.IO.FileInfo(Engine.SelectedFWFileName);
-                                    var result = System.Windows.Forms.MessageBox.Show(
+                                    var result = MessageBox.Show(
                                         string.Format(
                                             "Could not find {0} or the file is corrupted or the file is intended for another device",
                                             fileInfo.Name), "Error",
@@ -196,7 +192,7 @@ namespace Alvotra.FirmwareManager
                                 }
                                 else if (state == ZipTools.UnzipState.BadPassword)
                                 {
-                                    var result = System.Windows.Forms.MessageBox.Show("Bad password", "Error",
+                                    var result = MessageBox.Show("Bad password", "Error",
                                         MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                     if (result == DialogResult.OK)
                                     {
@@ -278,7 +274,7 @@ namespace Alvotra.FirmwareManager
                         currentPage.NextPage = UploadOrConnectDevice(pages, currentPageId, currentPage.MainParent.Uploader);
                         break;
                     case PageId.ConnectDevice:
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             // The bootloader checks run before the firmware pages, so an old
                             // bootloader is always updated first. Each check also probes the port
@@ -315,7 +311,7 @@ namespace Alvotra.FirmwareManager
                     case PageId.ConnectLiberty1:
                         // ConnectLiberty1 and ConnectLiberty2 route the same way. Only the Done
                         // flags elsewhere decide which side is being handled.
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             if (Engine.SelectedAction == Engine.Action.WriteFirmwareLibertyCu && BootloaderLibertyIsOld(currentPage.MainParent.Uploader))
                             {
@@ -332,7 +328,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ConnectLiberty2:
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             if (Engine.SelectedAction == Engine.Action.WriteFirmwareLibertyCu && BootloaderLibertyIsOld(currentPage.MainParent.Uploader))
                             {
@@ -349,8 +345,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ChooseLicence:
-                        selectedComPort = ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_);
-                        if (selectedComPort)
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             currentPage.NextPage = pages[PageId.ShowLicense];
                         }
@@ -363,7 +358,7 @@ namespace Alvotra.FirmwareManager
                         // The result of this probe is not used. Every branch below relies on the
                         // bootloader helpers, and each of those probes the port again and returns
                         // false when no device answers.
-                        var serialPortOpened = ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_);
+                        ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _);
                         if (Engine.SelectedAction == Engine.Action.WriteFirmwareLibertyCu && BootloaderLibertyIsOld(currentPage.MainParent.Uploader))
                         {
                             currentPage.NextPage = pages[PageId.ShowBootloaderVersionLiberty];
@@ -396,7 +391,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ShowFwVersion:
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             currentPage.NextPage = pages[PageId.UploadFile];
                         }
@@ -406,7 +401,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ShowFwVersionLiberty:
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             // Any multiple upload mode from OneHandset upward flashes all sides in
                             // one page. Lower values, and a null value, flash one side at a time.
@@ -418,8 +413,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ChooseOutputFile:
-                        selectedComPort = ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_);
-                        if (selectedComPort)
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             currentPage.NextPage = pages[PageId.ShowLicense2];
                         }
@@ -429,7 +423,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ShowLicense:
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             currentPage.NextPage = pages[PageId.UploadLicense];
                         }
@@ -439,7 +433,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ShowLicense2:
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             currentPage.NextPage = pages[PageId.ReadLicense];
                         }
@@ -470,8 +464,7 @@ namespace Alvotra.FirmwareManager
                         currentPage.NextPage = pages[PageId.UploadLiberty];
                         break;
                     case PageId.ShowBootloaderVersion:
-                        selectedComPort = ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_);
-                        if (selectedComPort)
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             currentPage.NextPage = pages[PageId.UploadBootloader];
                         }
@@ -481,7 +474,7 @@ namespace Alvotra.FirmwareManager
                         }
                         break;
                     case PageId.ShowBootloaderVersionLiberty:
-                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out deviceType_))
+                        if (ComPortTools.SelectComPort(currentPage.MainParent.Uploader, out _))
                         {
                             // Checks again after reconnecting, so a bootloader that is already
                             // current skips straight to the firmware version page.
@@ -667,8 +660,7 @@ namespace Alvotra.FirmwareManager
             var currentPage = pages[currentPageId];
             if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom || Engine.SelectedAction == Engine.Action.WriteLicence)
             {
-                DeviceType deviceType_;
-                if (ComPortTools.SelectComPort(uploader, out deviceType_))
+                if (ComPortTools.SelectComPort(uploader, out _))
                 {
                     // suppress next step device connection
                     pages[PageId.ConnectDevice].Suppress = true;
