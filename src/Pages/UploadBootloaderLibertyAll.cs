@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
+using Alvotra.FirmwareManager.Core.Communication;
 
 namespace Alvotra.FirmwareManager.Pages
 {
@@ -69,12 +70,11 @@ namespace Alvotra.FirmwareManager.Pages
         /// First step of the chain: find the port and write the first handset with routing "0". If
         /// no device is found, it shows an error and no other worker starts.
         /// </summary>
-        private void Bw1DoWork(object sender, DoWorkEventArgs e)
+        private void Bw1_DoWork(object sender, DoWorkEventArgs e)
         {
             var worker = sender as WriteBackgroundWorker;
 
-            DeviceType type;
-            if (!ComPortTools.SelectComPort(MainParent.Uploader, out type))
+            if (!ComPortTools.SelectComPort(MainParent.Uploader, out _))
             {
                 DisplayError("Device not found.");
                 return;
@@ -84,7 +84,7 @@ namespace Alvotra.FirmwareManager.Pages
             WriteBootloader(worker, MainParent.Uploader, "CCR_HS");
         }
 
-        private void Bw1ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void Bw1_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             ProgressChanged(_bw1, _bw2, _progressBar1, e.ProgressPercentage, _label1, _result1);
         }
@@ -97,8 +97,7 @@ namespace Alvotra.FirmwareManager.Pages
         private void Bw2_DoWork(object sender, DoWorkEventArgs e)
         {
             MainParent.Uploader.PingLiberty();
-            // The cast assumes LibertyMultipleUpload converts to an int count of units.
-            if ((Engine.LibertyMultipleUpload != null) && ((int)Engine.LibertyMultipleUpload > 1))
+            if ((Engine.LibertyMultipleUpload != null) && (Engine.LibertyMultipleUpload > LibertyMultipleUploadType.OneHandset))
             {
                 MainParent.Uploader.EnableRouting("1.0");
                 Engine.SelectAction(Engine.Action.WriteBootloaderLibertyHs);
@@ -294,23 +293,22 @@ namespace Alvotra.FirmwareManager.Pages
                     {
                         Thread.Sleep(3000);
                     }
-                    bool res = false;
+                    bool restarted = false;
                     var start = DateTime.Now;
                     // Poll for up to three minutes until the unit answers with the same device
                     // type it reported before the upload. If it never matches, the loop ends with
-                    // res false, which is reported as an error rather than an exception.
+                    // restarted false, which is reported as an error rather than an exception.
                     while (DateTime.Now - start < new TimeSpan(0, 3, 0))
                     {
                         BPROT_STATUSINFO statusInfo;
-                        DeviceType type;
                         // For the last unit the port is selected again on each pass, because the
                         // page has no following unit to keep it open for. For the earlier units
                         // the current port is reused and only the status is asked for.
-                        if ((nextWorker != null) || ComPortTools.SelectComPort(MainParent.Uploader, out type))
+                        if ((nextWorker != null) || ComPortTools.SelectComPort(MainParent.Uploader, out _))
                         {
                             if (MainParent.Uploader.GetStatusInfo(out statusInfo) && (statusInfo.devtype == worker.DeviceType))
                             {
-                                res = true;
+                                restarted = true;
                                 break;
                             }
                             else
@@ -327,7 +325,7 @@ namespace Alvotra.FirmwareManager.Pages
                     worker.CancelAsync();
                     worker.Dispose();
 
-                    if (res)
+                    if (restarted)
                     {
                         ThreadHelper.SetText(MainParent, result, "Success");
                         ThreadHelper.SetColor(MainParent, result, Color.DarkGreen);
@@ -377,8 +375,8 @@ namespace Alvotra.FirmwareManager.Pages
                 WorkerReportsProgress = true,
                 WorkerSupportsCancellation = true
             };
-            _bw1.ProgressChanged += Bw1ProgressChanged;
-            _bw1.DoWork += Bw1DoWork;
+            _bw1.ProgressChanged += Bw1_ProgressChanged;
+            _bw1.DoWork += Bw1_DoWork;
 
             _bw2 = new WriteBackgroundWorker
             {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
+using Alvotra.FirmwareManager.Core.Communication;
 
 namespace Alvotra.FirmwareManager.Pages
 {
@@ -78,7 +79,7 @@ namespace Alvotra.FirmwareManager.Pages
 		{
 		}
 
-		private void Bw1DoWork(object sender, DoWorkEventArgs e)
+		private void Bw1_DoWork(object sender, DoWorkEventArgs e)
 		{
 			WriteBackgroundWorker bw = sender as WriteBackgroundWorker;
 
@@ -95,7 +96,7 @@ namespace Alvotra.FirmwareManager.Pages
 			WriteFirmware(bw, MainParent.Uploader, "CCR_HS");
 		}
 
-		private void Bw1ProgressChanged(object sender, ProgressChangedEventArgs e)
+		private void Bw1_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
 			ProgressChanged(_bw1, _bw2, _progressBar1, e.ProgressPercentage, _label1, _result1);
 		}
@@ -106,7 +107,7 @@ namespace Alvotra.FirmwareManager.Pages
 
 			// The second HS unit is written only when more than one upload is requested. Otherwise
 			// this worker passes control straight to the CU2 or CU1 worker.
-			if (Engine.LibertyMultipleUpload.HasValue && (int)Engine.LibertyMultipleUpload > 1)
+			if (Engine.LibertyMultipleUpload.HasValue && Engine.LibertyMultipleUpload > LibertyMultipleUploadType.OneHandset)
 			{
 				MainParent.Uploader.EnableRouting("1.0");
 				Engine.SelectAction(Engine.Action.WriteFirmwareLibertyHs);
@@ -306,8 +307,8 @@ namespace Alvotra.FirmwareManager.Pages
 				WorkerReportsProgress = true,
 				WorkerSupportsCancellation = true
 			};
-			_bw1.ProgressChanged += Bw1ProgressChanged;
-			_bw1.DoWork += Bw1DoWork;
+			_bw1.ProgressChanged += Bw1_ProgressChanged;
+			_bw1.DoWork += Bw1_DoWork;
 
 			_bw2 = new WriteBackgroundWorker
 			{
