@@ -8,8 +8,6 @@ namespace Alvotra.FirmwareManager.Pages
 {
     internal class ShowBootloaderVersionLiberty : WizardPage
     {
-        private CheckBox checkBox;
-
         private bool forceOneHandset;
 
         private readonly int _heightSepar = 20;
@@ -60,15 +58,15 @@ namespace Alvotra.FirmwareManager.Pages
                 return;
             }
 
-            FileInfo fif = new FileInfo(fileName);
-            long filler = fif.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
+            FileInfo fileInfo = new FileInfo(fileName);
+            long availableSize = fileInfo.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
 
-            Logger.InfoFormat(77785, "Extracted bootloader {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fif.Name, cuBootloaderHeader.Major, cuBootloaderHeader.Minor, cuBootloaderHeader.Build, Utils.GetFwDateTime(cuBootloaderHeader.Released), cuBootloaderHeader.Size.ToString("N0"));
+            Logger.InfoFormat(77785, "Extracted bootloader {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo.Name, cuBootloaderHeader.Major, cuBootloaderHeader.Minor, cuBootloaderHeader.Build, Utils.GetFwDateTime(cuBootloaderHeader.Released), cuBootloaderHeader.Size.ToString("N0"));
 
-            FileInfo fif2 = new FileInfo(fileName2);
-            long filler2 = fif2.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
+            FileInfo fileInfo2 = new FileInfo(fileName2);
+            long availableSize2 = fileInfo2.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
 
-            Logger.InfoFormat(77821, "Extracted bootloader {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fif2.Name, hsBootloaderHeader.Major, hsBootloaderHeader.Minor, hsBootloaderHeader.Build, Utils.GetFwDateTime(hsBootloaderHeader.Released), hsBootloaderHeader.Size.ToString("N0"));
+            Logger.InfoFormat(77821, "Extracted bootloader {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo2.Name, hsBootloaderHeader.Major, hsBootloaderHeader.Minor, hsBootloaderHeader.Build, Utils.GetFwDateTime(hsBootloaderHeader.Released), hsBootloaderHeader.Size.ToString("N0"));
 
             var minBootloaderVersion = Engine.SelectedFirmware?.MinBootloaderVersion;
 
@@ -80,7 +78,7 @@ namespace Alvotra.FirmwareManager.Pages
             bool isHs1BootloaderOld = libertyDeviceInfo.Hs.BootVersion.IsOld(hs1BootVer);
             bool isHs2BootloaderOld = isHs1BootloaderOld;
             FirmwareHeaderInfo hsBootloader2Header = null;
-            long filler3 = 0;
+            long availableSize3 = 0;
             if (libertyDeviceInfo.Hs2 != null && libertyDeviceInfo.Hs.DeviceType != libertyDeviceInfo.Hs2.DeviceType)
             {
                 string fileName3 = Engine.GetDeviceBootloaderFilename(libertyDeviceInfo.Hs2.DeviceType);
@@ -93,7 +91,7 @@ namespace Alvotra.FirmwareManager.Pages
                 }
 
                 FileInfo fileInfo3 = new FileInfo(fileName3);
-                filler3 = fileInfo3.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
+                availableSize3 = fileInfo3.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
                 Logger.InfoFormat(85782, "Extracted bootloader {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo3.Name, hsBootloader2Header.Major, hsBootloader2Header.Minor, hsBootloader2Header.Build, Utils.GetFwDateTime(hsBootloader2Header.Released), hsBootloader2Header.Size.ToString("N0"));
 
                 verHs2 = new BprotVersion(hsBootloader2Header.Major, hsBootloader2Header.Minor);
@@ -102,11 +100,11 @@ namespace Alvotra.FirmwareManager.Pages
 
             ShowFirmwares(
                 cuBootloaderHeader, 
-                filler, 
+                availableSize, 
                 hsBootloaderHeader, 
-                filler2, 
+                availableSize2, 
                 hsBootloader2Header, 
-                filler3,
+                availableSize3,
                 isCuBootloaderOld, 
                 isHs1BootloaderOld,
                 isHs2BootloaderOld
@@ -116,13 +114,11 @@ namespace Alvotra.FirmwareManager.Pages
             string name = upload == LibertyMultipleUploadType.Off ? "CCR Liberty" : "CCR Liberty (left)";
             ShowLiberty(name, 220, libertyDeviceInfo.Cu, libertyDeviceInfo.Hs, cuBootVer, hs1BootVer);
 
-            upload = Engine.LibertyMultipleUpload;
             if (upload > LibertyMultipleUploadType.Off)
             {
                 ShowLiberty("CCR Liberty (right)", 410, libertyDeviceInfo.Cu2, libertyDeviceInfo.Hs2, cuBootVer, verHs2);
             }
 
-            upload = Engine.LibertyMultipleUpload;
             this.AllowNext = upload != LibertyMultipleUploadType.OneHandset || this.forceOneHandset;
         }
 
@@ -217,19 +213,13 @@ namespace Alvotra.FirmwareManager.Pages
                         break;
                     }
 
-                    DeviceType deviceType;
-                    ComPortTools.SelectComPort(MainParent.Uploader, out deviceType);
+                    ComPortTools.SelectComPort(MainParent.Uploader, out _);
                 }
 
                 OnPageInit();
                 
             }
             
-        }
-
-        private void CheckBox_Click(object sender, EventArgs e)
-        {
-           AllowNext = checkBox.Checked;
         }
 
         private void ShowDevice(GroupBox groupBox, ref int y, DeviceInfo deviceInfo, BprotVersion minVersion)
@@ -254,11 +244,6 @@ namespace Alvotra.FirmwareManager.Pages
             groupBox.Controls.Add(label1);
 
             y = y + _heightSepar + 10;
-        }
-
-        private void ReleaseNotesButton_Click(object sender, EventArgs e)
-        {
-            Engine.ViewReleaseNotes();
         }
 
         protected override bool OnPageCommit()

@@ -67,18 +67,16 @@ namespace Alvotra.FirmwareManager.Pages
                 AllowNext = true;
                 return;
             }
-            var fileInfo2 = new FileInfo(filename);
-            long availableSize = fileInfo2.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
+            var fileInfo = new FileInfo(filename);
+            long availableSize = fileInfo.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
 
-            // Here y holds the left margin (10) and is used as an x offset. The row position is
-            // kept in y2.
-            int y = 10;
+            int x = 10;
             int x2 = 250;
             int lineHeight = 20;
             var groupBox = new GroupBox
             {
                 Text = "Selected firmware",
-                Location = new Point(y, 0),
+                Location = new Point(x, 0),
                 Width = 200,
                 Height = 125
             };
@@ -100,7 +98,7 @@ namespace Alvotra.FirmwareManager.Pages
             label = new Label
             {
                 Text = "Firmware version:",
-                Location = new Point(x: y + 10, y: y2),
+                Location = new Point(x: x + 10, y: y2),
                 Width = 105
             };
             groupBox.Controls.Add(label);
@@ -108,7 +106,7 @@ namespace Alvotra.FirmwareManager.Pages
             label = new Label
             {
                 Text = $"{hdr.Major}.{hdr.Minor}",
-                Location = new Point(x: y + 112, y: y2),
+                Location = new Point(x: x + 112, y: y2),
                 Width = 50
             };
             groupBox.Controls.Add(label);
@@ -117,7 +115,7 @@ namespace Alvotra.FirmwareManager.Pages
             label = new Label
             {
                 Text = $"Build: {hdr.Build}",
-                Location = new Point(x: y + 10, y: y2),
+                Location = new Point(x: x + 10, y: y2),
                 Width = 150
             };
             groupBox.Controls.Add(label);
@@ -126,7 +124,7 @@ namespace Alvotra.FirmwareManager.Pages
             label = new Label
             {
                 Text = $"Released: {Utils.GetFwDateTime(hdr.Released)}",
-                Location = new Point(x: y + 10, y: y2),
+                Location = new Point(x: x + 10, y: y2),
                 Width = 150
             };
             groupBox.Controls.Add(label);
@@ -143,7 +141,7 @@ namespace Alvotra.FirmwareManager.Pages
                 var filler = availableSize - hdr.Size;
                 label.Text += $" (+ {filler:N0} B filler)";
             }
-            label.Location = new Point(y + 10, y2);
+            label.Location = new Point(x + 10, y2);
             label.Width = 170;
             groupBox.Controls.Add(label);
             y2 += lineHeight;
@@ -212,7 +210,7 @@ namespace Alvotra.FirmwareManager.Pages
             var releaseNotesButton = new Button
             {
                 Text = "&Release notes",
-                Location = new Point(y, 140),
+                Location = new Point(x, 140),
                 TextAlign = ContentAlignment.TopCenter,
                 Visible = Engine.ExistsReleaseNotes(),
                 Height = 26,

@@ -29,7 +29,7 @@ namespace Alvotra.FirmwareManager.Pages
         {
             // Any mode above Off means both sides are shown together. Otherwise the title names
             // the side in progress, taken from Liberty1Done.
-            if (Engine.LibertyMultipleUpload > Core.Communication.LibertyMultipleUploadType.Off)
+            if (Engine.LibertyMultipleUpload > LibertyMultipleUploadType.Off)
             {
                 Text = "CCR Liberty firmware version";
             }
@@ -65,7 +65,7 @@ namespace Alvotra.FirmwareManager.Pages
             // The file is chosen by the type the device reports. Left-hand units supply the types
             // for both files, and the right-hand units are assumed to use the same images.
             var filename1 = Engine.GetDeviceFilename(info.Cu.DeviceType);
-            if (!MainParent.Uploader.DecodeFirmware(filename1, out FirmwareHeaderInfo farray1))
+            if (!MainParent.Uploader.DecodeFirmware(filename1, out FirmwareHeaderInfo header1))
             {
                 Logger.Error(85784, "No connection");
                 MessageBox.Show(NOT_CONTAINS_MESSAGE, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -75,7 +75,7 @@ namespace Alvotra.FirmwareManager.Pages
             }
 
             var filename2 = Engine.GetDeviceFilename(info.Hs.DeviceType);
-            if (!MainParent.Uploader.DecodeFirmware(filename2, out FirmwareHeaderInfo farray2))
+            if (!MainParent.Uploader.DecodeFirmware(filename2, out FirmwareHeaderInfo header2))
             {
                 MessageBox.Show(NOT_CONTAINS_MESSAGE, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 MainParent.ErrorFlag = true;
@@ -83,23 +83,23 @@ namespace Alvotra.FirmwareManager.Pages
                 return;
             }
 
-            var fileInfo2 = new FileInfo(filename1);
+            var fileInfo1 = new FileInfo(filename1);
             // Space behind the header, used for the filler figure. Example: a 65,600 B file with a
             // 64 B header leaves 65,536 B.
-            long availableSize = fileInfo2.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
-            var fileInfo3 = new FileInfo(filename2);
-            long availableSize2 = fileInfo3.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
+            long availableSize = fileInfo1.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
+            var fileInfo2 = new FileInfo(filename2);
+            long availableSize2 = fileInfo2.Length - t_firmware_hdr.t_firmware_hdr_sizeof;
 
-            Logger.InfoFormat(85785, "Extracted firmware {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo2.Name, farray1.Major, farray1.Minor, farray1.Build, Utils.GetFwDateTime(farray1.Released), farray1.Size.ToString("N0"));
-            Logger.InfoFormat(85786, "Extracted firmware {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo3.Name, farray2.Major, farray2.Minor, farray2.Build, Utils.GetFwDateTime(farray2.Released), farray2.Size.ToString("N0"));
+            Logger.InfoFormat(85785, "Extracted firmware {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo1.Name, header1.Major, header1.Minor, header1.Build, Utils.GetFwDateTime(header1.Released), header1.Size.ToString("N0"));
+            Logger.InfoFormat(85786, "Extracted firmware {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", fileInfo2.Name, header2.Major, header2.Minor, header2.Build, Utils.GetFwDateTime(header2.Released), header2.Size.ToString("N0"));
 
-            ShowBothFirmwares(farray1, availableSize, farray2, availableSize2);
+            ShowBothFirmwares(header1, availableSize, header2, availableSize2);
 
             // The "(left)" suffix is added only when a right-hand column will also be drawn.
-            var title = Engine.LibertyMultipleUpload == Core.Communication.LibertyMultipleUploadType.Off ? "CCR Liberty" : "CCR Liberty (left)";
+            var title = Engine.LibertyMultipleUpload == LibertyMultipleUploadType.Off ? "CCR Liberty" : "CCR Liberty (left)";
             ShowLiberty(title, 220, info.Cu, info.Hs);
 
-            if (Engine.LibertyMultipleUpload > Core.Communication.LibertyMultipleUploadType.Off)
+            if (Engine.LibertyMultipleUpload > LibertyMultipleUploadType.Off)
             {
                 // The right-hand column sits at x 410, after the firmware box (x 10, width 200)
                 // and the left column (x 220, width 180).
@@ -118,7 +118,7 @@ namespace Alvotra.FirmwareManager.Pages
             releaseNotesButton.Click += ReleaseNotesButton_Click;
             Controls.Add(releaseNotesButton);
 
-            if (Engine.LibertyMultipleUpload == Core.Communication.LibertyMultipleUploadType.OneHandset)
+            if (Engine.LibertyMultipleUpload == LibertyMultipleUploadType.OneHandset)
             {
                 AllowNext = checkBox?.Checked ?? false;
                 return;
