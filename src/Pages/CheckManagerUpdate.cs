@@ -6,7 +6,7 @@ namespace Alvotra.FirmwareManager.Pages
 {
     class CheckManagerUpdate : WizardPage
     {
-        private bool chk;
+        private bool updateApp;
 
         public CheckManagerUpdate()
             : base(PageId.CheckManagerUpdate)
@@ -51,7 +51,7 @@ namespace Alvotra.FirmwareManager.Pages
             checkBox.Location = new System.Drawing.Point(10, y);
             checkBox.Width = 300;
             checkBox.AutoCheck = true;
-            checkBox.Checked = chk = true;
+            checkBox.Checked = updateApp = true;
             checkBox.CheckedChanged += CheckBox_CheckedChanged;
             Controls.Add(checkBox);
         }
@@ -61,12 +61,12 @@ namespace Alvotra.FirmwareManager.Pages
             CheckBox box = sender as CheckBox;
             if (null == box) return;
 
-            chk = box.Checked;
+            updateApp = box.Checked;
         }
 
         protected override bool OnPageCommit()
         {
-            Engine.UpdateApp = chk;
+            Engine.UpdateApp = updateApp;
             Engine.UpdateShown = true;
             return true;
         }

@@ -9,7 +9,7 @@ namespace Alvotra.FirmwareManager.Pages
     /// </summary>
     internal class ChooseAction : WizardPage
     {
-        private RadioButton selectedrb;
+        private RadioButton selectedRadioButton;
 
         public ChooseAction()
             : base(PageId.ChooseAction)
@@ -22,10 +22,10 @@ namespace Alvotra.FirmwareManager.Pages
             Controls.Clear();
             var ntab = 0;
             // The hidden label takes TabIndex 0, so the radio buttons follow it in tab order.
-            var separLabel = new Label();
-            separLabel.TabIndex = ntab++;
-            separLabel.Visible = false;
-            Controls.Add(separLabel);
+            var hiddenLabel = new Label();
+            hiddenLabel.TabIndex = ntab++;
+            hiddenLabel.Visible = false;
+            Controls.Add(hiddenLabel);
             var ntop = 0;
             var rb = new RadioButton();
             rb.Tag = Engine.Action.WriteFirmwareFreedom;
@@ -34,7 +34,7 @@ namespace Alvotra.FirmwareManager.Pages
             rb.Width = 500;
             rb.AutoCheck = true;
             rb.CheckedChanged += radioButton_CheckedChanged;
-            // Setting Checked here raises CheckedChanged, so selectedrb is set to the button
+            // Setting Checked here raises CheckedChanged, so selectedRadioButton is set to the button
             // matching the current action before the user clicks anything.
             rb.Checked = Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom;
             rb.TabIndex = ntab++;
@@ -70,14 +70,14 @@ namespace Alvotra.FirmwareManager.Pages
             var radioButton = sender as RadioButton;
             if (radioButton == null) return;
             if (!radioButton.Checked) return;
-            selectedrb = radioButton;
+            selectedRadioButton = radioButton;
         }
 
         protected override bool OnPageCommit()
         {
-            // If no button was checked, selectedrb is null and this line throws a
+            // If no button was checked, selectedRadioButton is null and this line throws a
             // NullReferenceException.
-            Engine.SelectAction((Engine.Action)selectedrb.Tag);
+            Engine.SelectAction((Engine.Action)selectedRadioButton.Tag);
             return true;
         }
 

@@ -1,11 +1,10 @@
 using System.Windows.Forms;
-using AeroWizard;
 
 namespace Alvotra.FirmwareManager.Pages
 {
     class ChooseCurrentProduct : WizardPage
     {
-        private RadioButton selectedrb;
+        private RadioButton selectedRadioButton;
 
         public ChooseCurrentProduct() : base(PageId.ChooseCurrentProduct)
         {
@@ -24,10 +23,10 @@ namespace Alvotra.FirmwareManager.Pages
             }
 
             int tabIndex = 0;
-            Label szLabel = new Label();
-            szLabel.TabIndex = tabIndex++;
-            szLabel.Visible = false;
-            Controls.Add(szLabel);
+            Label hiddenLabel = new Label();
+            hiddenLabel.TabIndex = tabIndex++;
+            hiddenLabel.Visible = false;
+            Controls.Add(hiddenLabel);
 
             int locy = 0;
             foreach (Product product in Engine.products)
@@ -55,17 +54,6 @@ namespace Alvotra.FirmwareManager.Pages
             }
         }
 
-        private void radioButton_Click(object sender, System.EventArgs e)
-        {
-            RadioButton rb = sender as RadioButton;
-            foreach (var ctrl in Controls)
-            {
-                if (ctrl is RadioButton)
-                    ((RadioButton)ctrl).Checked = false;
-            }
-            rb.Checked = true;
-        }
-
         private void radioButton_CheckedChanged(object sender, System.EventArgs e)
         {
             var rb = sender as RadioButton;
@@ -73,23 +61,23 @@ namespace Alvotra.FirmwareManager.Pages
                 return;
 
             if (rb.Checked)
-                this.selectedrb = rb;
+                this.selectedRadioButton = rb;
         }
 
         protected override bool OnPageCommit()
         {
-            Engine.SelectProduct((string)selectedrb.Tag);
+            Engine.SelectProduct((string)selectedRadioButton.Tag);
 
             if (Engine.SelectedProduct.ProductType == ProductType.Unknown)
             {
-                MessageBox.Show($"Unsupported product was chosen. Please update AlreTec to the latest version.", "Error", 
+                MessageBox.Show("Unsupported product was chosen. Please update AlreTec to the latest version.", "Error", 
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
 
             if (Engine.SelectedProduct.CommunicationMethodList.Contains(CommunicationMethod.Unknown))
             {
-                MessageBox.Show($"Unsupported communication method was found. Please update AlreTec to the latest version.", "Error", 
+                MessageBox.Show("Unsupported communication method was found. Please update AlreTec to the latest version.", "Error", 
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }

@@ -32,11 +32,11 @@ namespace Alvotra.FirmwareManager.Pages
             Text = "Choose licence";
             int y = 0;
 
-            Label szLabel = new Label();
-            szLabel.Text = "Choose file with licence";
-            szLabel.Width = 200;
-            Controls.Add(szLabel);
-            y += szLabel.Height;
+            Label label = new Label();
+            label.Text = "Choose file with licence";
+            label.Width = 200;
+            Controls.Add(label);
+            y += label.Height;
 
             Button button = new Button();
             button.Text = "File";
@@ -100,15 +100,15 @@ namespace Alvotra.FirmwareManager.Pages
 
         private void Button_Click(object sender, System.EventArgs e)
         {
-            var openFileDialog1 = new OpenFileDialog();
-            openFileDialog1.InitialDirectory = Engine.LicensePath;
-            openFileDialog1.Filter = "Licence file (*.lic)|*.lic";
-            openFileDialog1.FilterIndex = 2;
-            openFileDialog1.RestoreDirectory = true;
-            if (openFileDialog1.ShowDialog() == DialogResult.OK)
+            var openFileDialog = new OpenFileDialog();
+            openFileDialog.InitialDirectory = Engine.LicensePath;
+            openFileDialog.Filter = "Licence file (*.lic)|*.lic";
+            openFileDialog.FilterIndex = 2;
+            openFileDialog.RestoreDirectory = true;
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
                 //Get the path of specified file
-                fileName = openFileDialog1.FileName;
+                fileName = openFileDialog.FileName;
                 labelFilename.Text = fileName;
 
                 license = MainParent.Uploader.DecodeLicense(fileName);
