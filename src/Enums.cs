@@ -11,8 +11,8 @@ namespace Alvotra.FirmwareManager {
     }
 
     /// <summary>
-    /// Values have to match the device type codes that devices report in their status info;
-    /// DeviceInfo casts them directly.
+    /// Values have to match the device type codes that devices report in their status info,
+    /// which is read into this type directly.
     /// </summary>
     public enum DeviceType {
         UNDEFINED = 0,

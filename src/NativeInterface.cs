@@ -30,7 +30,7 @@ namespace Alvotra.FirmwareManager {
         public static extern bool DiInstallDriver(IntPtr hwndParent, string fullInfPath, uint flags, IntPtr needReboot);
 
         [DllImport("setupapi", EntryPoint = "SetupCopyOEMInf", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern bool SetupCopyOEMInf(string sourceInfFileName, string oemSourceMediaLocation, uint oemSourceMediaType, uint copyStyle, IntPtr destinationInfFileName, uint destinationInfFileNameSize, IntPtr requiredSize, IntPtr destinationInfFIleNameComponent);
+        public static extern bool SetupCopyOEMInf(string sourceInfFileName, string oemSourceMediaLocation, uint oemSourceMediaType, uint copyStyle, IntPtr destinationInfFileName, uint destinationInfFileNameSize, IntPtr requiredSize, IntPtr destinationInfFileNameComponent);
 
         [DllImport("newdev", EntryPoint = "UpdateDriverForPlugAndPlayDevices", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool UpdateDriverForPlugAndPlayDevices(IntPtr hwndParent, string hardwareId, string fullInfPath, uint installFlags, IntPtr bRebootRequired);

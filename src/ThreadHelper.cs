@@ -1,4 +1,3 @@
-using AeroWizard;
 using System.Drawing;
 using System.Windows.Forms;
 

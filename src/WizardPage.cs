@@ -69,8 +69,7 @@ namespace Alvotra.FirmwareManager
         {
             get
             {
-                WizardForm mainParent = MainParent;
-                return isInitialized && (mainParent != null);
+                return isInitialized && MainParent != null;
             }
             set
             {

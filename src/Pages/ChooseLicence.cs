@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using AeroWizard;
-using Alvotra.Extensions;
 
 namespace Alvotra.FirmwareManager.Pages
 {

@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Net;
 using System.Windows.Forms;
-using AeroWizard;
-using Alvotra.Extensions;
 
 namespace Alvotra.FirmwareManager.Pages
 {

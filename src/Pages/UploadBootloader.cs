@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using Alvotra.FirmwareManager.Communication;
-using Alvotra.FirmwareManager.Core.Communication;
 
 namespace Alvotra.FirmwareManager.Pages
 {

@@ -1,4 +1,3 @@
-using Alvotra.FirmwareManager.Core.Communication;
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -100,7 +99,7 @@ namespace Alvotra.FirmwareManager.Pages
         protected override bool OnPageCommit()
         {
             // Only a finished upload closes the wizard; otherwise Next simply moves on.
-            if (Engine.FreedomDone == true)
+            if (Engine.FreedomDone)
             {
                 // When the new firmware was started, the port is left as it is rather than closed
                 // here.
@@ -252,7 +251,7 @@ namespace Alvotra.FirmwareManager.Pages
                     }
                     // If the device still answers on the serial port after the upload, the new
                     // image is taken as not running, which is reported as a CRC error.
-                    if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && ComPortTools.SelectComPort(MainParent.Uploader, out deviceType) == true)
+                    if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && ComPortTools.SelectComPort(MainParent.Uploader, out deviceType))
                     {
                         MainParent.Uploader.ClosePort();
                         resultText.Text = "CRC Error";
@@ -262,8 +261,8 @@ namespace Alvotra.FirmwareManager.Pages
                         MainParent.Uploader.IncDelays();
                         // Past 4 failed attempts, for example on the fifth, the wizard lets the
                         // user finish instead of retrying again.
-                        IsFinishPage = (MainParent.Uploader.IncDelaysCount > 4) ? true : false;
-                        Engine.FreedomDone = (MainParent.Uploader.IncDelaysCount > 4) ? true : false;
+                        IsFinishPage = MainParent.Uploader.IncDelaysCount > 4;
+                        Engine.FreedomDone = MainParent.Uploader.IncDelaysCount > 4;
                         MainParent.ErrorFlag = true;
                     }
                     else

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using Alvotra.FirmwareManager.Communication;
 using Alvotra.FirmwareManager.Core.Communication;
 
 namespace Alvotra.FirmwareManager.Pages
@@ -19,7 +18,7 @@ namespace Alvotra.FirmwareManager.Pages
         private ProgressBar _progressBar2;
         private Label _label;
         private Label _label2;
-        private Label _label4;
+        private Label _handsetLabel;
         private Label _resultText;
         private int _lastPercentage;
         private Button _reportButton;
@@ -64,9 +63,9 @@ namespace Alvotra.FirmwareManager.Pages
 
             var nexttop = 0;
 
-            var label6 = new Label { Text = @"CCR Liberty Control unit:", Location = new Point(0, nexttop), Width = 320 };
-            Controls.Add(label6);
-            nexttop += label6.Height;
+            var controlUnitLabel = new Label { Text = @"CCR Liberty Control unit:", Location = new Point(0, nexttop), Width = 320 };
+            Controls.Add(controlUnitLabel);
+            nexttop += controlUnitLabel.Height;
 
             _progressBar = new ProgressBar
             {
@@ -80,9 +79,9 @@ namespace Alvotra.FirmwareManager.Pages
             _label = new Label { Location = new Point(0, nexttop), Width = 320 };
             nexttop += _label.Height + 10;
 
-            _label4 = new Label { Text = @"CCR Liberty Handset:", Location = new Point(0, nexttop), Width = 320 };
-            Controls.Add(_label4);
-            nexttop += _label4.Height;
+            _handsetLabel = new Label { Text = @"CCR Liberty Handset:", Location = new Point(0, nexttop), Width = 320 };
+            Controls.Add(_handsetLabel);
+            nexttop += _handsetLabel.Height;
 
             _progressBar2 = new ProgressBar
             {
@@ -117,7 +116,7 @@ namespace Alvotra.FirmwareManager.Pages
                 {
                     if (Engine.LibertyMultipleUpload.Value == LibertyMultipleUploadType.OneHandset)
                     {
-                        _label4.Visible = false;
+                        _handsetLabel.Visible = false;
                         _progressBar2.Visible = false;
                     }
                 }

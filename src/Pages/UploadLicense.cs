@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using Alvotra.FirmwareManager.Communication;
 
 namespace Alvotra.FirmwareManager.Pages
 {

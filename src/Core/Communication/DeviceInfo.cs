@@ -10,7 +10,7 @@ namespace Alvotra.FirmwareManager.Core.Communication
         /// </summary>
         public DeviceInfo(BPROT_STATUSINFO statusInfo)
         {
-            DeviceType = (DeviceType)statusInfo.devtype;
+            DeviceType = statusInfo.devtype;
             byte[] fVersion = BitConverter.GetBytes(statusInfo.fver);
             byte[] bVersion = BitConverter.GetBytes(statusInfo.bver);
 
@@ -37,7 +37,7 @@ namespace Alvotra.FirmwareManager.Core.Communication
         {
             // DateTime.Parse gives a Kind of Unspecified, so there is no time-zone conversion;
             // 86400 becomes 02.01.1970.
-            Updated = floadTime > 0 ? (DateTime?)DateTime.Parse("1970-01-01 00:00:00.000").AddSeconds(floadTime) : default(DateTime?);
+            Updated = floadTime > 0 ? DateTime.Parse("1970-01-01 00:00:00.000").AddSeconds(floadTime) : default(DateTime?);
         }
 
         public DateTime? Updated { get; set; }
