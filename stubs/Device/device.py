@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for Alvotra units in bootloader mode on a USB serial port (issue 4 and 5).
+"""Stand-in for Alvotra units in bootloader mode on a USB serial port.
 
 Plays one Freedom-family unit, or a CCR: the control unit on the cable, its handset on route
 "0", and optionally a second control unit on route "1" with its handset on "1.0". It speaks the

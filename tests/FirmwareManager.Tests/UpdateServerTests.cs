@@ -10,7 +10,7 @@ using Xunit;
 namespace Alvotra.FirmwareManager.Tests
 {
     /// <summary>
-    /// Issue 3 against the update server stand-in on 127.0.0.1: start online, manager update,
+    /// The update server jobs against the stand-in on 127.0.0.1: start online, manager update,
     /// firmware versions and downloads, release notes, and the rules they rest on.
     /// The stand-in runs as the entry assembly, version 1.0.0.0 (see StandIn).
     /// </summary>
